@@ -42,7 +42,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 var sqlGenParam = string.Format(" SELECT genparam.Value1, genparam.Value2, coa.AccountType, coa.AccountSubTyp, coa.AccountClass "
                                                 + " FROM dbo.PCMEPGENPARAM AS genparam LEFT JOIN dbo.PCMFILOCOAGL AS coa ON coa.GlAccount = genparam.Value1 "
                                                 + " WHERE Parameter IN ( 'AUTOJURNALENDYEARLABADITAHAN', 'AUTOJURNALENDYEARLABABERJALAN' ) ");
-                var dataGenParam = dba.GetDataDictionaryByQuery(sqlGenParam.ToString(), out errMsg).ToList();
+                var dataGenParam = dba.GetDataDictionaryByQuery(sqlGenParam.ToString(), ref errMsg).ToList();
 
                 //generate doc header
                 SolreraMessage messageHeaderDoc = new SolreraMessage();
@@ -52,12 +52,12 @@ namespace SoldeVex.PriveBex.Business.Finance
                 //declare head doc
                 var sqlH = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEHEAD");
                 
-                var dataH = dba.GetDataDictionaryByQuery(sqlH.ToString(), out errMsg).ToList();
+                var dataH = dba.GetDataDictionaryByQuery(sqlH.ToString(), ref errMsg).ToList();
 
                 //declare item doc
                 var sqlI = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEITEM");
 
-                var dataI = dba.GetDataDictionaryByQuery(sqlI.ToString(), out errMsg).ToList();
+                var dataI = dba.GetDataDictionaryByQuery(sqlI.ToString(), ref errMsg).ToList();
 
                 foreach (var headerOfData in dataH)
                 {
@@ -123,7 +123,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         {
                             headerOfData[a] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                         }
-                        else if (a == "ProcessID" || a == "IntDocRef" || a == "DocTypeRef")
+                        else if (a == "ProcessID" || a == "IntDocRef" || a == "DocTypeRef" || a == "TransTypeRef")
                         {
                             headerOfData[a] = "";
                         }
@@ -290,14 +290,14 @@ namespace SoldeVex.PriveBex.Business.Finance
                 DbParameter[] resultParamsw = new DbParameter[] { };
                 DbAccess dbAccess = new DbAccess(sectionNew.DatabaseType, sectionNew.Server, sectionNew.Database, sectionNew.User, sectionNew.Password);
                 strErrorNew.Append(sqlUpdateAccControlw);
-                dbAccess.ExecuteNonQuery(paramsw, out resultParamsw, true, strErrorNew.ToString(), out errMessage);
+                dbAccess.ExecuteNonQuery(paramsw, ref resultParamsw, true, strErrorNew.ToString(), ref errMessage);
 
-                myNewResults = dbAccess.ExecuteToDictionary(paramsw, out resultParamsw, strErrorNew.ToString(), out errMessage);
+                myNewResults = dbAccess.ExecuteToDictionary(paramsw, ref resultParamsw, strErrorNew.ToString(), ref errMessage);
 
                 errMessage = string.Empty;
                 
                 // Save data
-                SaveDocument("FIN", "GL", dataH, ListArrayDocItem, ActionSave.Save, false, false, Token, out DocNoHeaderSave, out messageHeaderDoc, "WinSvc");
+                SaveDocument("FIN", "GL", dataH, ListArrayDocItem, ActionSave.Create, false, false, Token, ref DocNoHeaderSave, ref messageHeaderDoc, "WinSvc");
 
                 IEnumerable<Dictionary<string, object>> myNewResultsC = new List<Dictionary<string, object>>();
                 StringBuilder strErrorNewC = new StringBuilder();
@@ -314,9 +314,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                 DbParameter[] resultParamsc = new DbParameter[] { };
                 DbAccess dbAccessc = new DbAccess(section.DatabaseType, section.Server, section.Database, section.User, section.Password);
                 strErrorNewC.Append(sqlUpdateAccControlc);
-                dbAccessc.ExecuteNonQuery(paramsc, out resultParamsc, true, strErrorNewC.ToString(), out errMessage);
+                dbAccessc.ExecuteNonQuery(paramsc, ref resultParamsc, true, strErrorNewC.ToString(), ref errMessage);
 
-                myNewResultsC = dbAccessc.ExecuteToDictionary(paramsc, out resultParamsc, strErrorNewC.ToString(), out errMessage);
+                myNewResultsC = dbAccessc.ExecuteToDictionary(paramsc, ref resultParamsc, strErrorNewC.ToString(), ref errMessage);
 
                 errMessage = string.Empty;
 
@@ -368,7 +368,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 DbAccess dbAccessProposeJournal = new DbAccess(sectionProposeJournal.DatabaseType, sectionProposeJournal.Server, sectionProposeJournal.Database, sectionProposeJournal.User, sectionProposeJournal.Password);
                 StringBuilder strErrorProposeJournal = new StringBuilder();
                 strErrorProposeJournal.Append(sqlProposeJournal);
-                results = dbAccessProposeJournal.ExecuteToDictionary(paramsProposeJournal, out resultParamsProposeJournal, strErrorProposeJournal.ToString(), out errMsg);
+                results = dbAccessProposeJournal.ExecuteToDictionary(paramsProposeJournal, ref resultParamsProposeJournal, strErrorProposeJournal.ToString(), ref errMsg);
                 ResultBook.AddRange(results);
 
                 var Currency = ResultBook.FirstOrDefault()["currency"].ToString();
@@ -599,7 +599,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         ListArrayDocItem.Add(TemporaryArrayForItem);
                     }
                 }
-                SaveDocument("FIN", "GL", mdssss, ListArrayDocItem, ActionSave.Save, false, false, Token, out DocNoHeaderSave, out messageHeaderDoc, "WinSvc");
+                SaveDocument("FIN", "GL", mdssss, ListArrayDocItem, ActionSave.Create, false, false, Token, ref DocNoHeaderSave, ref messageHeaderDoc, "WinSvc");
 
                 if (!string.IsNullOrWhiteSpace(messageHeaderDoc.text))
                 {
@@ -626,7 +626,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 List<WhereClause> whereClauses = new List<WhereClause>();
                 string tableNameHeader = "CFILOMASSPOSTLOGHEADER";
 
-                Message.type = MessageType.none;
+                Message.type = MessageType.NoMessage;
                 SolreraDataTable table = new SolreraDataTable(db, tableNameHeader);
                 whereClauses.Add(new WhereClause() { FieldName = "ID", Operator = WhereClauseOperator.Equal, TargetValue = Id });
                 IEnumerable<Dictionary<string, object>> getResultDoc = db.GetData(tableNameHeader, whereClauses);
@@ -660,7 +660,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             }
             catch (Exception ex)
             {
-                Message.type = MessageType.error;
+                Message.type = MessageType.Error;
                 Message.text = ex.InnerException == null ? ex.Message : ex.InnerException.InnerException == null ? ex.InnerException.Message : ex.InnerException.InnerException.Message;
             }
         }

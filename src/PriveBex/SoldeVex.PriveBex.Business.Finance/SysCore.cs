@@ -10,7 +10,6 @@ using SoldeVex.PriveBex.Service.Data.Contract.DataDictionary;
 namespace SoldeVex.PriveBex.Business.Finance
 {
     public partial class SysCore { 
-        private static SysCore instance = null;
 
         public void SaveHeaderLogPosting(string tabelName, string status, string Token, ref int Id, ref SolreraMessage Message)
         {

@@ -138,7 +138,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         else {
                             //Update
-                            SaveDocument("FIN", DocType, _dthead, _val, ActionSave.Update, false, false, Token, ref docNo, ref e, "WinSvc");
+                            SaveDocument("FIN", DocType, _dthead, _val, ActionSave.Edit, false, false, Token, ref docNo, ref e, "WinSvc");
                         }
 
                     }
@@ -268,10 +268,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             return _gethead;
         }
 
-        private static string EscapeSql(string value)
-        {
-            return (value ?? string.Empty).Replace("'", "''");
-        }
 
         //Profit Balance
         public void ProfitBalance(string company, string periode, string year, string Token)

@@ -406,7 +406,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         {
                             item[itemHeader] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                         }
-                        else if (itemHeader == "ProcessID" || itemHeader == "IntDocRef" || itemHeader == "DocTypeRef")
+                        else if (itemHeader == "ProcessID" || itemHeader == "IntDocRef" || itemHeader == "DocTypeRef" || itemHeader == "TransTypeRef")
                         {
                             item[itemHeader] = "";
                         }
@@ -578,7 +578,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 SaveDocument("FIN", "GL"
                     , LoopHeader
                     , (IEnumerable<Dictionary<string, object>>)jurnal
-                    , ActionSave.New
+                    , ActionSave.Create
                     , false
                     , false
                     , Token, ref lr_InvoiceNo, ref lMessage, "WinSvc");

@@ -36,7 +36,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     SolreraDataTable tbl = new SolreraDataTable(db, tableItem);
                     tbl.FieldStructure = db.GetTableStructure(tableItem).ToList();
 
-                    var filteredDetailItems = detailRaw.Where(a => a.ItemName == tableItem).ToList();
+                    var filteredDetailItems = detailRaw.Where(a => a.Key == tableItem).ToList();
 
                     foreach (VDataCollection newItem in filteredDetailItems)
                     {

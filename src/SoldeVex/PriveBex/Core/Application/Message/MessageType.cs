@@ -1,0 +1,9 @@
+namespace SoldeVex.PriveBex.Core.Application.Message
+{
+    public enum MessageType
+    {
+        NoMessage,
+        Info,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace SoldeVex.PriveBex.Core.Application.Message
+{
+    public class SolreraMessage
+    {
+        public MessageType type;
+        public string text;
+    }
+}

@@ -1,0 +1,8 @@
+namespace SoldeVex.PriveBex.Data.Access
+{
+    public enum DataType
+    {
+        String,
+        Text
+    }
+}

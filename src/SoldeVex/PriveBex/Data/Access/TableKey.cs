@@ -1,0 +1,7 @@
+namespace SoldeVex.PriveBex.Data.Access
+{
+    public class TableKey
+    {
+        public string FieldName { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SoldeVex.PriveBex.Data.Access
+{
+    public enum WhereClauseOperator
+    {
+        Equal,
+        NotEqual,
+        Greater
+    }
+}

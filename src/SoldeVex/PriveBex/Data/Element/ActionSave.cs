@@ -1,0 +1,9 @@
+namespace SoldeVex.PriveBex.Data.Element
+{
+    public enum ActionSave
+    {
+        Create,
+        Edit,
+        Remove
+    }
+}
