@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using SoldeVex.PriveBex.Core.Application.Message;
+using Xunit;
+using static SoldeVex.PriveBex.Business.Finance.Tests.FinanceDatabase;
+
+namespace SoldeVex.PriveBex.Business.Finance.Tests
+{
+    // The rules and error paths the jobs rest on.
+    [Collection("Finance database")]
+    public class RuleTests
+    {
+        private static string CurrentDocNo()
+        {
+            return Scalar("SELECT CurrentID FROM PCMBSENTERPRISENUMBERDOC WHERE TableName = 'PTRFINANCEHEAD'");
+        }
+
+        [Fact]
+        public void Closing_period_01_carries_balance_sheet_accounts_and_resets_profit_and_loss()
+        {
+            foreach ((string gl, decimal amount) in new[] { ("110000", 1000m), ("210000", 400m), ("410000", 5000m) })
+            {
+                Run("INSERT INTO PTRFICOMPACCBALANCE (CompanyID, FiscalYear, FiscalPeriod, GlAccount, BusinessUnit, CostCenter, SLID, SLType, Currency, CompanyCurrency, AmountBalance, AmountBalanceCompCurr) " +
+                    "VALUES (@p0, '2026', '12', @p1, 'BU01', 'CC01', '', '', 'IDR', 'IDR', @p2, @p2)", Company, gl, amount);
+            }
+            SysCore core = new SysCore();
+            SolreraMessage message = new SolreraMessage();
+            JobTests.Save(core, Header("GL", "2027", "01", "9"), Lines("2027", "01", ("110000", 200m), ("410000", -200m)), ref message);
+
+            core.ClosingBalance(Company, "01", "2027", Token);
+
+            Func<string, decimal> balance = gl => Amount("SELECT AmountBalance FROM PTRFICOMPACCBALANCE WHERE FiscalYear = '2027' AND FiscalPeriod = '01' AND GlAccount = @p0", gl);
+            Assert.Equal(1200m, balance("110000"));
+            Assert.Equal(400m, balance("210000"));
+            Assert.Equal(200m, balance("410000"));
+        }
+
+        [Fact]
+        public void Documents_items_vouchers_and_invoices_are_numbered_in_sequence()
+        {
+            SysCore core = new SysCore();
+            SolreraMessage message = new SolreraMessage();
+            string first = JobTests.Save(core, Header("GL", "2026", "10", "9"), Lines("2026", "10", ("510000", 10m), ("110000", -10m)), ref message);
+            string second = JobTests.Save(core, Header("GL", "2026", "10", "9"), Lines("2026", "10", ("510000", 5m), ("520000", 5m), ("110000", -10m)), ref message);
+
+            Assert.Equal(long.Parse(first) + 1, long.Parse(second));
+            Assert.Equal("1,2,3", Scalar("SELECT GROUP_CONCAT(DocItemID) FROM (SELECT DocItemID FROM PTRFINANCEITEM WHERE DocNo = @p0 ORDER BY DocItemID) AS t", second));
+            string firstVoucher = Scalar("SELECT ExternalID FROM PTRFINANCEHEAD WHERE DocNo = @p0", first);
+            Assert.Equal(long.Parse(firstVoucher.Substring(6)) + 1, long.Parse(Scalar("SELECT ExternalID FROM PTRFINANCEHEAD WHERE DocNo = @p0", second).Substring(6)));
+            Assert.True(string.CompareOrdinal(core.GenerateInvoiceNo("2026", "AR", Token), core.GenerateInvoiceNo("2026", "AR", Token)) < 0);
+        }
+
+        [Fact]
+        public void A_simulated_save_leaves_nothing_behind()
+        {
+            string before = CurrentDocNo();
+            SolreraMessage message = new SolreraMessage();
+            string docNo = JobTests.Save(new SysCore(), Header("GL", "2026", "11", "9"), Lines("2026", "11", ("510000", 60m), ("110000", -60m)), ref message, true);
+
+            Assert.NotEqual(string.Empty, docNo);
+            Assert.Equal("0", Scalar("SELECT COUNT(*) FROM PTRFINANCEHEAD WHERE DocNo = @p0", docNo));
+            Assert.Equal("0", Scalar("SELECT COUNT(*) FROM PTRFILOPOSTING WHERE DocNo = @p0", docNo));
+            Assert.Equal(before, CurrentDocNo());
+        }
+
+        [Fact]
+        public void A_validation_method_that_answers_an_error_stops_the_save()
+        {
+            Run("INSERT INTO PCMEPSYSACTMETH (RegionExec, DllName, Namespace, ClassName, MethodName, MethodDesc) VALUES ('PRE_FILO_VALID', @p0, @p1, @p2, 'Validate', 'refuses every document')",
+                typeof(RefusingValidation).Assembly.GetName().Name + ".dll", typeof(RefusingValidation).Namespace, typeof(RefusingValidation).Name);
+            try
+            {
+                string before = CurrentDocNo();
+                SolreraMessage message = new SolreraMessage();
+                JobTests.Save(new SysCore(), Header("GL", "2026", "11", "9"), Lines("2026", "11", ("510000", 70m), ("110000", -70m)), ref message);
+
+                Assert.Equal(MessageType.Error, message.type);
+                Assert.Equal("Period is locked", message.text);
+                Assert.Equal(before, CurrentDocNo());
+            }
+            finally
+            {
+                Run("DELETE FROM PCMEPSYSACTMETH WHERE MethodName = 'Validate'");
+            }
+        }
+
+        [Fact]
+        public void An_unknown_token_gives_an_error_and_saves_nothing()
+        {
+            string before = CurrentDocNo();
+            string docNo = string.Empty;
+            SolreraMessage message = new SolreraMessage();
+            new SysCore().SaveDocument("FIN", "GL", new[] { Header("GL", "2026", "11", "9") }, Lines("2026", "11", ("510000", 20m), ("110000", -20m)),
+                SoldeVex.PriveBex.Data.Element.ActionSave.Create, false, false, "unknown-token", ref docNo, ref message);
+
+            Assert.Equal(MessageType.Error, message.type);
+            Assert.StartsWith("Process failed: ", message.text);
+            Assert.Equal(before, CurrentDocNo());
+        }
+
+        [Fact]
+        public void Opening_a_period_twice_gives_message_000005()
+        {
+            SysCore core = new SysCore();
+            SolreraMessage message = new SolreraMessage();
+            core.AccountingPeriodControl(Company, "12", "2029", "0", "open", Token, ref message);
+            Assert.Null(message.text);
+
+            core.AccountingPeriodControl(Company, "12", "2029", "0", "open", Token, ref message);
+
+            Assert.Equal(MessageType.Error, message.type);
+            Assert.StartsWith("Process failed: ", message.text);
+        }
+
+        [Fact]
+        public void Faktur_numbers_past_the_range_answer_N_and_stop_the_save()
+        {
+            Run("INSERT INTO PCMFILOFAKTURNO (FiscalYear, DocType, StartNo, EndNo, LastNo) VALUES ('2030', 'AR', 1, 2, 0)");
+            SysCore core = new SysCore();
+
+            Assert.Equal("2030.00000002", core.GenerateFakturNo("2030", "AR", Token));
+            Assert.Equal("N", core.GenerateFakturNo("2030", "AR", Token));
+
+            Dictionary<string, object> header = Header("AR", "2030", "01", "1");
+            header["FakturFlag"] = "1";
+            SolreraMessage message = new SolreraMessage();
+            string docNo = JobTests.Save(core, header, Lines("2030", "01", ("120000", 40m), ("410000", -40m)), ref message);
+            Assert.Equal("Process failed: Could not save document, because the faktur number has reached the maximum number!", message.text);
+            Assert.Equal("0", Scalar("SELECT COUNT(*) FROM PTRFINANCEHEAD WHERE FiscalYear = '2030'"));
+        }
+    }
+
+    // A PRE_FILO_VALID method as the hosts load it from PCMEPSYSACTMETH.
+    public class RefusingValidation
+    {
+        public void Validate(Dictionary<string, object> param)
+        {
+            param["response"] = new SolreraMessage { type = MessageType.Error, text = "Period is locked" };
+        }
+    }
+}
