@@ -84,7 +84,7 @@ namespace SqlServerStandIn
         public SqliteDataReader Run(string sql, Dictionary<string, Variable> variables)
         {
             List<string> head = TSql.Tokenize(sql).Where(t => !TSql.IsSpace(t)).Take(2).ToList();
-            if (head.Count == 2 && TSql.Is(head[0], "CREATE") && (TSql.Is(head[1], "PROCEDURE") || TSql.Is(head[1], "PROC") || TSql.Is(head[1], "FUNCTION")))
+            if (head.Count == 2 && TSql.Is(head[0], "CREATE") && (TSql.Is(head[1], "PROCEDURE") || TSql.Is(head[1], "FUNCTION")))
             {
                 KeepRoutine(sql);
                 return Query("SELECT 0 WHERE 0", variables);

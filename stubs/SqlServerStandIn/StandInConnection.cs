@@ -102,7 +102,7 @@ namespace SqlServerStandIn
 
         private static DateTime ParseDate(string text)
         {
-            string[] formats = { "yyyyMMdd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "yyyyMMddHHmmss" };
+            string[] formats = { "yyyyMMdd", "yyyy-MM-dd HH:mm:ss" };
             return DateTime.ParseExact(text.Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None);
         }
 
@@ -116,13 +116,10 @@ namespace SqlServerStandIn
             switch (part.ToLowerInvariant())
             {
                 case "mm":
-                case "month":
                     return date.AddMonths(number);
                 case "yy":
-                case "year":
                     return date.AddYears(number);
                 case "dd":
-                case "day":
                     return date.AddDays(number);
                 default:
                     throw new NotSupportedException("DATEADD part " + part);

@@ -39,14 +39,10 @@ namespace SqlServerStandIn
                     while (i < sql.Length && sql[i] != ']') i++;
                     i++;
                 }
-                else if (char.IsLetterOrDigit(c) || c == '_' || c == '@' || c == '#')
+                else if (char.IsLetterOrDigit(c) || c == '_' || c == '@')
                 {
                     i++;
-                    while (i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@' || sql[i] == '#' || (char.IsDigit(c) && sql[i] == '.'))) i++;
-                }
-                else if ((c == '<' || c == '>' || c == '!') && i + 1 < sql.Length && (sql[i + 1] == '=' || sql[i + 1] == '>'))
-                {
-                    i += 2;
+                    while (i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@' || (char.IsDigit(c) && sql[i] == '.'))) i++;
                 }
                 else
                 {

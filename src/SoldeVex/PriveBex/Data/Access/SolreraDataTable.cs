@@ -65,10 +65,6 @@ namespace SoldeVex.PriveBex.Data.Access
 
         private void Write()
         {
-            if (FieldStructure == null)
-            {
-                FieldStructure = db.GetTableStructure(tableName).ToList();
-            }
             foreach (Dictionary<string, object> row in DeleteDataRows ?? new List<Dictionary<string, object>>())
             {
                 db.DeleteData(tableName, Where(row));
