@@ -96,7 +96,7 @@ namespace SoldeVex.PriveBex.Data.Core
 
         private T Run<T>(string query, IEnumerable<DbParameter> parameters, CommandType commandType, Func<DbCommand, T> action)
         {
-            bool ownConnection = transaction == null;
+            bool ownConnection = connection.State != ConnectionState.Open;
             if (ownConnection)
             {
                 connection.Open();
