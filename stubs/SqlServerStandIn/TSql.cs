@@ -278,11 +278,6 @@ namespace SqlServerStandIn
             if (token.StartsWith("@") || IsWord(token)) return isText(Name(token));
             return false;
         }
-
-        public static string Unquote(string literal)
-        {
-            return literal.Substring(1, literal.Length - 2).Replace("''", "'");
-        }
     }
 
     internal sealed class Routine

@@ -26,7 +26,7 @@ namespace SoldeVex.PriveBex.Data.Access
         {
             List<DbParameter> parameters = new List<DbParameter>();
             string query = "SELECT " + string.Join(", ", fields) + " FROM [" + tableName + "]" + Where(where, parameters);
-            return Database.ExecuteQuery(query, parameters, CommandType.Text);
+            return Database.ExecuteQuery(query, parameters);
         }
 
         public IEnumerable<TableStructure> GetTableStructure(string tableName)
@@ -45,7 +45,7 @@ namespace SoldeVex.PriveBex.Data.Access
         {
             try
             {
-                return Database.ExecuteQuery(query, new DbParameter[0], CommandType.Text);
+                return Database.ExecuteQuery(query, new DbParameter[0]);
             }
             catch (Exception ex)
             {

@@ -30,7 +30,7 @@ namespace SoldeVex.PriveBex.Data.Core
         {
             try
             {
-                return database.ExecuteQuery(query, parameters, CommandType.Text);
+                return database.ExecuteQuery(query, parameters);
             }
             catch (Exception ex)
             {

@@ -57,9 +57,9 @@ namespace SoldeVex.PriveBex.Data.Core
             connection.Close();
         }
 
-        public List<Dictionary<string, object>> ExecuteQuery(string query, IEnumerable<DbParameter> parameters, CommandType commandType)
+        public List<Dictionary<string, object>> ExecuteQuery(string query, IEnumerable<DbParameter> parameters)
         {
-            return Run(query, parameters, commandType, command =>
+            return Run(query, parameters, CommandType.Text, command =>
             {
                 List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
                 using (DbDataReader reader = command.ExecuteReader())
