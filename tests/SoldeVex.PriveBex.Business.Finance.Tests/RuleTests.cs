@@ -47,7 +47,8 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             Assert.Equal("1,2,3", Scalar("SELECT GROUP_CONCAT(DocItemID) FROM (SELECT DocItemID FROM PTRFINANCEITEM WHERE DocNo = @p0 ORDER BY DocItemID) AS t", second));
             string firstVoucher = Scalar("SELECT ExternalID FROM PTRFINANCEHEAD WHERE DocNo = @p0", first);
             Assert.Equal(long.Parse(firstVoucher.Substring(6)) + 1, long.Parse(Scalar("SELECT ExternalID FROM PTRFINANCEHEAD WHERE DocNo = @p0", second).Substring(6)));
-            Assert.True(string.CompareOrdinal(core.GenerateInvoiceNo("2026", "AR", Token), core.GenerateInvoiceNo("2026", "AR", Token)) < 0);
+            string firstInvoice = core.GenerateInvoiceNo("2026", "AR", Token);
+            Assert.Equal(int.Parse(firstInvoice.Substring(8)) + 1, int.Parse(core.GenerateInvoiceNo("2026", "AR", Token).Substring(8)));
         }
 
         [Fact]
@@ -118,6 +119,7 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             Run("INSERT INTO PCMFILOFAKTURNO (FiscalYear, DocType, StartNo, EndNo, LastNo) VALUES ('2030', 'AR', 1, 2, 0)");
             SysCore core = new SysCore();
 
+            Assert.Equal("2030.00000001", core.GenerateFakturNo("2030", "AR", Token));
             Assert.Equal("2030.00000002", core.GenerateFakturNo("2030", "AR", Token));
             Assert.Equal("N", core.GenerateFakturNo("2030", "AR", Token));
 

@@ -236,7 +236,6 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 lsb_Query2.Append(ls_Query2);
 
-                LoDbAccess2.ExecuteNonQuery(larrArgParam2, ref larrOutParam2, true, lsb_Query2.ToString(), ref lr_err);
                 result = LoDbAccess2.ExecuteToDictionary(larrArgParam2, ref larrOutParam2, lsb_Query2.ToString(), ref lr_err);
 
                 lopDict.AddRange(result);
@@ -294,7 +293,6 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 lsb_Query2.Append(ls_Query2);
 
-                LoDbAccess2.ExecuteNonQuery(larrArgParam2, ref larrOutParam2, true, lsb_Query2.ToString(), ref lr_err);
                 result = LoDbAccess2.ExecuteToDictionary(larrArgParam2, ref larrOutParam2, lsb_Query2.ToString(), ref lr_err);
 
                 lopDict.AddRange(result);
