@@ -195,8 +195,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                             aComp["AmountCredit"] = CreditTrxCompCurr;
                             aComp["AmountDebetCompCurr"] = DebitTrx;
                             aComp["AmountCreditCompCurr"] = CreditTrx;
-                            aComp["Currency"] = BalanceLast == null ? "" : !string.IsNullOrWhiteSpace(BalanceLast["Currency"].ToString()) ? BalanceLast["Currency"].ToString() : "";
-                            aComp["CompanyCurrency"] = BalanceLast == null ? "" : !string.IsNullOrWhiteSpace(BalanceLast["CompanyCurrency"].ToString()) ? BalanceLast["CompanyCurrency"].ToString() : "";
+                            aComp["Currency"] = BalanceLast == null ? aComp["Currency"].ToString() : !string.IsNullOrWhiteSpace(BalanceLast["Currency"].ToString()) ? BalanceLast["Currency"].ToString() : "";
+                            aComp["CompanyCurrency"] = BalanceLast == null ? aComp["CompanyCurrency"].ToString() : !string.IsNullOrWhiteSpace(BalanceLast["CompanyCurrency"].ToString()) ? BalanceLast["CompanyCurrency"].ToString() : "";
 
                             string AmountEndingBalance = "0";
                             string AmountEndingBalanceCompCurr = "0";
