@@ -145,7 +145,11 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             RefDoc fromSalesOrder = core.GetReferenceDoc("FIN", "AR", "SLS", "SORD", "SO26000001");
             Assert.Equal("CUST01", fromSalesOrder.Header["CustomerID"]);
             Assert.Equal(1500000m, fromSalesOrder.Header["TotSalesRef"]);
-            Assert.Equal(new[] { 100000m, 50000m }, fromSalesOrder.Items.Select(i => (decimal)i["AmountCredit"]));
+            Assert.Equal(new[] { 100000m, 50000m }, fromSalesOrder.Items.Where(i => i["GLAccountID"].ToString() == "220000").Select(i => (decimal)i["AmountCredit"]));
+            Assert.Equal(new[] { 1100000m, 550000m }, fromSalesOrder.Items.Where(i => i["GLAccountID"].ToString() == "120000").Select(i => (decimal)i["AmountDebet"]));
+            RefDoc arFromSalesOrder = core.GetReferenceDocNew("FIN", "AR", "SLS", "SORD", "SO26000001", "PTRFINANCEITEM");
+            Assert.Equal("CUST01", arFromSalesOrder.Header["CustomerID"]);
+            Assert.Equal(new[] { 1100000m, 550000m }, arFromSalesOrder.Items.Where(i => i["GLAccountID"].ToString() == "120000").Select(i => Convert.ToDecimal(i["AmountDebet"])));
 
             core.GenerateAR("FIN", "AR", "GICU0002", "", Company, "BU01", "CUST02", "20260712", "Goods issue", "IDR", 0m, 300m, 0m, 0m, "1", Token);
             string ar = Scalar("SELECT DocNo FROM PTRFINANCEHEAD WHERE DocIDRef = 'GICU0002'");

@@ -111,6 +111,17 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 tableItemSrc = dtTransType4["TableItemRef"].ToString();
             }
+            if (!string.IsNullOrWhiteSpace(tableDest))
+            {
+                whereTable.Clear();
+                whereTable.Add(new WhereClause()
+                {
+                    FieldName = "DocNo",
+                    Operator = WhereClauseOperator.Equal,
+                    TargetValue = docNo
+                });
+                whereHeader = db.GetData(tableDest, whereTable).FirstOrDefault() ?? whereHeader;
+            }
             #endregion
             tableItemDest = tableItem;
             if (!string.IsNullOrWhiteSpace(tableItemSrc))
@@ -635,6 +646,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         newItem["RefType"] = "01";
                         newItem["GLAccountID"] = lstMapDefAccCustomerSup["AccountID"].ToString();
                         newItem["AccountGroup"] = lstMapDefAccCustomerSup["AccountClass"].ToString();
+                        refDoc.Items.Add(newItem);
                     }
                 }
             }

@@ -488,6 +488,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         replacedData["RefType"] = "01";
                         replacedData["GLAccountID"] = dataSTaxAcc["AccountID"].ToString();
                         replacedData["AccountGroup"] = dataSTaxAcc["AccountClass"].ToString();
+                        res.Items.Add(replacedData);
                     }
                 }
             }
