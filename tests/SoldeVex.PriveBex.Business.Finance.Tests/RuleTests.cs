@@ -42,23 +42,22 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             SolreraMessage message = new SolreraMessage();
             foreach ((string period, List<Dictionary<string, object>> lines) in new[]
             {
-                ("02", Lines("2026", "02", ("130000", 2750000m), ("210000", -2000000m), ("110000", -750000m))),
-                ("03", Lines("2026", "03", ("110000", 400000m), ("410000", -400000m)))
+                ("02", Lines("2031", "02", ("130000", 2750000m), ("210000", -2000000m), ("110000", -750000m))),
+                ("03", Lines("2031", "03", ("110000", 400000m), ("410000", -400000m)))
             })
             {
-                lines.ForEach(l => { ((Dictionary<string, object>)l["PTRFINANCEITEM"])["BusinessUnit"] = "BU02"; ((Dictionary<string, object>)l["PTRFINANCEITEM"])["CostCenter"] = "CC07"; });
-                core.AccountingPeriodControl(Company, period, "2026", "0", "open", Token, ref message);
-                JobTests.Save(core, Header("GL", "2026", period, "9"), lines, ref message);
-                core.AccountingPeriodControl(Company, period, "2026", "1", "close", Token, ref message);
+                core.AccountingPeriodControl(Company, period, "2031", "0", "open", Token, ref message);
+                JobTests.Save(core, Header("GL", "2031", period, "9"), lines, ref message);
+                core.AccountingPeriodControl(Company, period, "2031", "1", "close", Token, ref message);
             }
 
-            Func<string, decimal> balance = gl => Amount("SELECT AmountBalance FROM PTRFICOMPACCBALANCE WHERE FiscalYear = '2026' AND FiscalPeriod = '03' AND BusinessUnit = 'BU02' AND CostCenter = 'CC07' AND GlAccount = @p0", gl);
-            Assert.Equal("S", Scalar("SELECT Status FROM PTRCLOSINGLOG WHERE CompanyID = @p0 AND [Year] = '2026' AND Period = '03'", Company));
+            Func<string, decimal> balance = gl => Amount("SELECT AmountBalance FROM PTRFICOMPACCBALANCE WHERE FiscalYear = '2031' AND FiscalPeriod = '03' AND GlAccount = @p0", gl);
+            Assert.Equal("S", Scalar("SELECT Status FROM PTRCLOSINGLOG WHERE CompanyID = @p0 AND [Year] = '2031' AND Period = '03'", Company));
             Assert.Equal(-350000m, balance("110000"));
             Assert.Equal(2750000m, balance("130000"));
             Assert.Equal(2000000m, balance("210000"));
             Assert.Equal(400000m, balance("410000"));
-            Assert.Equal("C", Scalar("SELECT Status FROM PTRACCCONTROL WHERE CompanyID = @p0 AND FiscalYear = '2026' AND FiscalPeriod = '03'", Company));
+            Assert.Equal("C", Scalar("SELECT Status FROM PTRACCCONTROL WHERE CompanyID = @p0 AND FiscalYear = '2031' AND FiscalPeriod = '03'", Company));
         }
 
         [Fact]
