@@ -59,6 +59,8 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     case "2":
                         row.Add("CompanyID", company);
+                        row.Add("FiscalYear", year);
+                        row.Add("FiscalPeriod", period);
                         rows.Add(row);
                         dt.DeleteDataRows = rows;
                         dt.Save(Token, ref msgReturn);

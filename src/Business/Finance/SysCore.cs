@@ -103,7 +103,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         {
                             headerOfData[a] = FiscalYear + FiscalPeriod + "01";
                         }
-                        else if (a == "Currency")
+                        else if (a == "Curency")
                         {
                             headerOfData[a] = Currency;
                         }
@@ -298,6 +298,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 
                 // Save data
                 SaveDocument("FIN", "GL", dataH, ListArrayDocItem, ActionSave.Create, false, false, Token, ref DocNoHeaderSave, ref messageHeaderDoc, "WinSvc");
+                if (!string.IsNullOrWhiteSpace(messageHeaderDoc.text))
+                {
+                    throw new Exception(messageHeaderDoc.text);
+                }
 
                 IEnumerable<Dictionary<string, object>> myNewResultsC = new List<Dictionary<string, object>>();
                 StringBuilder strErrorNewC = new StringBuilder();
@@ -325,6 +329,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 errMessage1 = ex.Message;
                 (dba as DatabaseBase).Database.RollBackTransaction();
+                dba.GetDataDictionaryByQuery(string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSqlValue(CompanyID), EscapeSqlValue(FiscalYear), EscapeSqlValue(FiscalPeriod)), ref errMsg);
+                throw;
             }
             return result;
         }
@@ -387,6 +393,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 if (D.ToString() != C.ToString())
                 {
                     errorMessage = SoldeVex.PriveBex.Core.Application.Message.GetMessage.GetMessageWithParam("000005", user.LangId, "Debet Amount & Credit Amount is not balance");
+                    return;
                 }
 
                 //get docHeader

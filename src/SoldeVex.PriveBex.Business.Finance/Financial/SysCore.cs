@@ -127,8 +127,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         DbParameter[] outParamTemp = new DbParameter[0];
                         DbAccess dbaccessTemp = new DbAccess(dbSection.DatabaseType, dbSection.Server, dbSection.Database, dbSection.User, dbSection.Password);
                         sbSQLTemp.Append(sqlTemp);
-                        dbaccessTemp.ExecuteNonQuery(paramTemp, ref outParamTemp, true, sbSQLTemp.ToString(), ref retMsg);
-                        dtTempData = dbaccessTemp.ExecuteToDictionary(paramTemp, ref outParamTemp, sbSQLTemp.ToString(), ref retMsg);
+                        dtTempData = db.GetDataDictionaryByQuery(sbSQLTemp.ToString(), ref retMsg);
                         retMsg = string.Empty;
 
                         List<WhereClause> whereGetGLProfit = new List<WhereClause>();
@@ -184,17 +183,17 @@ namespace SoldeVex.PriveBex.Business.Finance
                             var ItemTrx = dtTrxBalanceCurrent.Where(x => Equals(x["GlAccount"], aComp["GlAccount"]) && Equals(x["CompanyID"], aComp["CompanyID"]) && Equals(x["BusinessUnit"], aComp["BusinessUnit"]) && Equals(x["Currency"], aComp["Currency"]) && Equals(x["CompanyCurrency"], aComp["CompanyCurrency"]) && Equals(x["BusinessUnit"], aComp["BusinessUnit"]) && Equals(x["CostCenter"], aComp["CostCenter"]) && Equals(x["SLID"], aComp["SLID"]) && Equals(x["SLType"], aComp["SLType"])).FirstOrDefault();
                             Dictionary<string, object> GLItems = GLAccount.Where(x => Equals(x["GlAccount"], aComp["GlAccount"])).FirstOrDefault();
 
-                            string DebitTrxCompCurr = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountDebet"].ToString()) ? ItemTrx["AmountDebet"].ToString() : "0";
-                            string CreditTrxCompCurr = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountCredit"].ToString()) ? ItemTrx["AmountCredit"].ToString() : "0";
-                            string DebitTrx = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountDebetCompCurr"].ToString()) ? ItemTrx["AmountDebetCompCurr"].ToString() : "0";
-                            string CreditTrx = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountCreditCompCurr"].ToString()) ? ItemTrx["AmountCreditCompCurr"].ToString() : "0";
+                            string DebitTrxCompCurr = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountDebetCompCurr"].ToString()) ? ItemTrx["AmountDebetCompCurr"].ToString() : "0";
+                            string CreditTrxCompCurr = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountCreditCompCurr"].ToString()) ? ItemTrx["AmountCreditCompCurr"].ToString() : "0";
+                            string DebitTrx = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountDebet"].ToString()) ? ItemTrx["AmountDebet"].ToString() : "0";
+                            string CreditTrx = ItemTrx == null ? "0" : !string.IsNullOrWhiteSpace(ItemTrx["AmountCredit"].ToString()) ? ItemTrx["AmountCredit"].ToString() : "0";
                             //add header balanceNew
                             aComp["FiscalPeriod"] = periode;
                             aComp["FiscalYear"] = year;
-                            aComp["AmountDebet"] = DebitTrxCompCurr;
-                            aComp["AmountCredit"] = CreditTrxCompCurr;
-                            aComp["AmountDebetCompCurr"] = DebitTrx;
-                            aComp["AmountCreditCompCurr"] = CreditTrx;
+                            aComp["AmountDebet"] = DebitTrx;
+                            aComp["AmountCredit"] = CreditTrx;
+                            aComp["AmountDebetCompCurr"] = DebitTrxCompCurr;
+                            aComp["AmountCreditCompCurr"] = CreditTrxCompCurr;
                             aComp["Currency"] = BalanceLast == null ? aComp["Currency"].ToString() : !string.IsNullOrWhiteSpace(BalanceLast["Currency"].ToString()) ? BalanceLast["Currency"].ToString() : "";
                             aComp["CompanyCurrency"] = BalanceLast == null ? aComp["CompanyCurrency"].ToString() : !string.IsNullOrWhiteSpace(BalanceLast["CompanyCurrency"].ToString()) ? BalanceLast["CompanyCurrency"].ToString() : "";
 

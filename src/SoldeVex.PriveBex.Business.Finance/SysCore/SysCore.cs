@@ -110,6 +110,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         if (dr.ContainsKey(docfield))
                         {
                            
+                            tempNo = "";
                             for (int i = 0; i < currentid.Length; i++)
                             {
                                 tempNo += "0";
@@ -117,6 +118,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                             retValue = (long.Parse(currentid) + 1).ToString();
                             retValue = tempNo.Substring(0, tempNo.Length - retValue.Length) + retValue;
+                            currentid = retValue;
 
                             List<SolreraDataField> currfield = new List<SolreraDataField>();
                             currfield.Add(new SolreraDataField()

@@ -476,7 +476,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         if (item2["GlAccount"].ToString() == COAPROFITLOSS)
                         {
                             //laba rugi
-                            item2["AmountDebetCompCurr"] = Profitltd;
+                            item2["AmountDebetCompCurr"] = ProfitltdComp;
                         }
                         else if (item2["GlAccount"].ToString() == COAENDYEARLABADITAHAN)
                         {
@@ -501,7 +501,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         else
                         {
-                            item2["AmountCreditCompCurr"] = Profitltd;
+                            item2["AmountCreditCompCurr"] = ProfitltdComp;
                         }
 
                         item2["Currency"] = currency;

@@ -355,11 +355,11 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                         if (kField == "MaterialID")
                         {
-                            refDoc.Header[kField] = dtSO.FirstOrDefault()[kField].ToString();
+                            refDoc.Header[kField] = dtSO.FirstOrDefault()?[kField].ToString();
                         }
                         else if (kField == "Quantity")
                         {
-                            refDoc.Header[kField] = dtSO.FirstOrDefault()["StockAllocation"].ToString();
+                            refDoc.Header[kField] = dtSO.FirstOrDefault()?["StockAllocation"].ToString();
                         }
                         else if (whereHeader.ContainsKey(kFieldRef))
                         {
@@ -846,8 +846,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                             TargetValue = materialID
                         });
                         var dtSORequestMaterial = db.GetData("CMDSRV0004", whereTable).ToList();
-                        requestQty = Convert.ToInt32(dtSORequestMaterial.FirstOrDefault()["Quantity"].ToString());
-                        qtyReceived = Convert.ToInt32(dtSORequestMaterial.FirstOrDefault()["QtyReceive"].ToString());
+                        requestQty = Convert.ToInt32(dtSORequestMaterial.FirstOrDefault()?["Quantity"].ToString());
+                        qtyReceived = Convert.ToInt32(dtSORequestMaterial.FirstOrDefault()?["QtyReceive"].ToString());
 
                         qtyBalance = requestQty - qtyReceived;
                     }

@@ -41,6 +41,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             List<Dictionary<string, object>> lopDict = new List<Dictionary<string, object>>();
             try
             {
+                ((DbInstance)((DatabaseBase)Database).Database).BeginTransaction(IsolationLevel.ReadCommitted);
                 #region Generate DocNo
 
 
@@ -80,8 +81,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                    DBConfig.Database,
                                                    DBConfig.User,
                                                    DBConfig.Password);
-                    LoDbAccess.ExecuteNonQuery(larrArgParam, ref larrOutParam, true, lsb_Query1.ToString(), ref lr_err);
-                    result = LoDbAccess.ExecuteToDictionary(larrArgParam, ref larrOutParam, lsb_Query1.ToString(), ref lr_err);
+                    result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query1.ToString(), larrArgParam);
 
                     lopDict.AddRange(result);
                 }
@@ -109,8 +109,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 lsb_Query2.Append(ls_Query2);
 
-                LoDbAccess2.ExecuteNonQuery(larrArgParam2, ref larrOutParam2, true, lsb_Query2.ToString(), ref lr_err);
-                result = LoDbAccess2.ExecuteToDictionary(larrArgParam2, ref larrOutParam2, lsb_Query2.ToString(), ref lr_err);
+                result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query2.ToString(), larrArgParam2);
 
                 lopDict.AddRange(result);
 
@@ -178,8 +177,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                         lsb_Query90.Append(ls_Query9);
 
-                        LoDbAccess90.ExecuteNonQuery(larrArgParam90, ref larrOutParam90, true, lsb_Query90.ToString(), ref lr_err);
-                        result = LoDbAccess90.ExecuteToDictionary(larrArgParam90, ref larrOutParam90, lsb_Query90.ToString(), ref lr_err);
+                        result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query90.ToString(), larrArgParam90);
 
                         lopDict.AddRange(result);
 
@@ -187,11 +185,17 @@ namespace SoldeVex.PriveBex.Business.Finance
                   }
                 #endregion Insert Pajak
 
+                ((DbInstance)((DatabaseBase)Database).Database).CommitTransaction();
             }
             catch (Exception error)
             {
                 lr_success = error.Message;
                 ((DbInstance)((DatabaseBase)Database).Database).RollBackTransaction();
+                throw;
+            }
+            finally
+            {
+                ((DbInstance)((DatabaseBase)Database).Database).CloseTransaction();
             }
         }
 
@@ -384,7 +388,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         {
                             item[itemHeader] = FiscalYear + FiscalPeriod + "01";
                         }
-                        else if (itemHeader == "Currency")
+                        else if (itemHeader == "Curency")
                         {
                             item[itemHeader] = Currency;
                         }
@@ -580,6 +584,11 @@ namespace SoldeVex.PriveBex.Business.Finance
                     , false
                     , false
                     , Token, ref lr_InvoiceNo, ref lMessage, "WinSvc");
+                if (!string.IsNullOrWhiteSpace(lMessage.text))
+                {
+                    throw new Exception(lMessage.text);
+                }
+                lr_FakturNo = lr_InvoiceNo;
 
 
 
@@ -613,6 +622,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 lr_success = error.Message;
                 ((DbInstance)((DatabaseBase)Database).Database).RollBackTransaction();
+                Database.GetDataDictionaryByQuery(string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSql(CompanyID), EscapeSql(FiscalYear), EscapeSql(FiscalPeriod)), ref lr_err);
+                throw;
             }
             return lr_FakturNo;
         }

@@ -89,6 +89,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         catch (Exception exs)
                         {
                             errorMessage = GetMessage.GetMessageWithParam("000005", "EN",exs.Message);
+                            if (!forceAction) return;
                         }
                     }
 

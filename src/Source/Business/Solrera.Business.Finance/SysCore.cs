@@ -83,6 +83,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             List<Dictionary<string, object>> tblProcerrq = new List<Dictionary<string, object>>();
             try
             {
+                ((DbInstance)((DatabaseBase)_database).Database).BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
                 string nol = "";
                 string newSeq = "";
                 string currSeq = "";
@@ -122,8 +123,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     myQueryNew.Append(updQEnum);
 
-                    accessQEnum.ExecuteNonQuery(dbParamsQueryEnum, ref paramsQEnum, true, myQueryNew.ToString(), ref cekErr);
-                    tblProcerr = accessQEnum.ExecuteToDictionary(dbParamsQueryEnum, ref paramsQEnum, myQueryNew.ToString(), ref cekErr);
+                    tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
                     tblProcerrq.AddRange(tblProcerr);
                 }
 
@@ -166,8 +166,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                      "@ProcessID " +
                                      ")";
                 myQuery.Append(queryinGICU);
-                accessQ.ExecuteNonQuery(dbParamsQuery, ref paramsQ, true, myQuery.ToString(), ref cekErr);
-                tblProcerr = accessQ.ExecuteToDictionary(dbParamsQuery, ref paramsQ, myQuery.ToString(), ref cekErr);
+                tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
                 tblProcerrq.AddRange(tblProcerr);
 
                 clauses.Clear();
@@ -237,16 +236,21 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                   ",@DKFlag ,@AccountGroup ,@GLAccountID ,'IDR' ,'' ,'' ,'' ,'' ,@CreateBy ,@CreateDate ,@ChangeBy ,@ChangeDate " +
                                                   ", @AmountDebet, @AmountCredit, @AmountDebet, @AmountCredit ,'IDR' ,'0' )";
                         myQueryAR.Append(queryItemProduct);
-                        accessQueryAR.ExecuteNonQuery(dbParamsQueryAR, ref paramsQAR, true, myQueryAR.ToString(), ref cekErr);
-                        tblProcerr = accessQueryAR.ExecuteToDictionary(dbParamsQueryAR, ref paramsQAR, myQueryAR.ToString(), ref cekErr);
+                        tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
                         tblProcerrq.AddRange(tblProcerr);
                     }
                 }
+                ((DbInstance)((DatabaseBase)_database).Database).CommitTransaction();
             }
             catch (Exception ex)
             {
                 msgErr = ex.Message;
                 ((DbInstance)((DatabaseBase)_database).Database).RollBackTransaction();
+                throw;
+            }
+            finally
+            {
+                ((DbInstance)((DatabaseBase)_database).Database).CloseTransaction();
             }
         }
 
@@ -260,6 +264,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             List<Dictionary<string, object>> tblProcerrq = new List<Dictionary<string, object>>();
             try
             {
+                ((DbInstance)((DatabaseBase)_database).Database).BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
                 string nol = "";
                 string newSeq = "";
                 string currSeq = "";
@@ -299,8 +304,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     myQueryNew.Append(updQEnum);
 
-                    accessQEnum.ExecuteNonQuery(dbParamsQueryEnum, ref paramsQEnum, true, myQueryNew.ToString(), ref cekErr);
-                    tblProcerr = accessQEnum.ExecuteToDictionary(dbParamsQueryEnum, ref paramsQEnum, myQueryNew.ToString(), ref cekErr);
+                    tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
                     tblProcerrq.AddRange(tblProcerr);
                 }
 
@@ -343,8 +347,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                      "@ProcessID " +
                                      ")";
                 myQuery.Append(queryinGICU);
-                accessQ.ExecuteNonQuery(dbParamsQuery, ref paramsQ, true, myQuery.ToString(), ref cekErr);
-                tblProcerr = accessQ.ExecuteToDictionary(dbParamsQuery, ref paramsQ, myQuery.ToString(), ref cekErr);
+                tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
                 tblProcerrq.AddRange(tblProcerr);
 
                 clauses.Clear();
@@ -414,16 +417,21 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                   ",@DKFlag ,@AccountGroup ,@GLAccountID ,'IDR' ,'' ,'' ,'' ,'' ,@CreateBy ,@CreateDate ,@ChangeBy ,@ChangeDate " +
                                                   ", @AmountDebet, @AmountCredit, @AmountDebet, @AmountCredit ,'IDR' ,'0' )";
                         myQueryAR.Append(queryItemProduct);
-                        accessQueryAR.ExecuteNonQuery(dbParamsQueryAR, ref paramsQAR, true, myQueryAR.ToString(), ref cekErr);
-                        tblProcerr = accessQueryAR.ExecuteToDictionary(dbParamsQueryAR, ref paramsQAR, myQueryAR.ToString(), ref cekErr);
+                        tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
                         tblProcerrq.AddRange(tblProcerr);
                     }
                 }
+                ((DbInstance)((DatabaseBase)_database).Database).CommitTransaction();
             }
             catch (Exception ex)
             {
                 msgErr = ex.Message;
                 ((DbInstance)((DatabaseBase)_database).Database).RollBackTransaction();
+                throw;
+            }
+            finally
+            {
+                ((DbInstance)((DatabaseBase)_database).Database).CloseTransaction();
             }
         }
     }
