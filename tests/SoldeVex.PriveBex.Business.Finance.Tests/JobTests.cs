@@ -61,6 +61,12 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
 
             Assert.Null(message.text);
             Assert.Equal("C1", Scalar("SELECT Status FROM PTRACCCONTROL WHERE CompanyID = @p0 AND FiscalYear = '2026' AND FiscalPeriod = '08'", Company));
+
+            core.AccountingPeriodControl(Company, "09", "2026", "0", "open", Token, ref message);
+            core.AccountingPeriodControl(Company, "09", "2026", "2", "delete", Token, ref message);
+
+            Assert.Equal("0", Scalar("SELECT COUNT(*) FROM PTRACCCONTROL WHERE CompanyID = @p0 AND FiscalYear = '2026' AND FiscalPeriod = '09'", Company));
+            Assert.Equal("C1", Scalar("SELECT Status FROM PTRACCCONTROL WHERE CompanyID = @p0 AND FiscalYear = '2026' AND FiscalPeriod = '08'", Company));
         }
 
         [Fact]
@@ -96,6 +102,7 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             string journal = Scalar("SELECT DocNo FROM PTRFINANCEHEAD WHERE Description = 'Auto Jurnal Profit' AND FiscalYear = '2026' AND FiscalPeriod = '06'");
             Assert.Equal(900m, Amount("SELECT AmountDebet FROM PTRFILOPOSTING WHERE DocNo = @p0 AND GLAccountID = '390000'", journal));
             Assert.Equal(900m, Amount("SELECT AmountCredit FROM PTRFILOPOSTING WHERE DocNo = @p0 AND GLAccountID = '320000'", journal));
+            Assert.Equal("IDR", Scalar("SELECT Curency FROM PTRFINANCEHEAD WHERE DocNo = @p0", journal));
         }
 
         [Fact]
@@ -106,6 +113,7 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             string journal = Scalar("SELECT DocNo FROM PTRFINANCEHEAD WHERE Description = 'Auto Jurnal Laba Ditahan Awal Tahun' AND FiscalYear = '2028'");
             Assert.Equal(5000m, Amount("SELECT AmountCredit FROM PTRFILOPOSTING WHERE DocNo = @p0 AND GLAccountID = '310000'", journal));
             Assert.Equal(5000m, Amount("SELECT AmountDebet FROM PTRFILOPOSTING WHERE DocNo = @p0 AND GLAccountID = '320000'", journal));
+            Assert.Equal("IDR", Scalar("SELECT Curency FROM PTRFINANCEHEAD WHERE DocNo = @p0", journal));
         }
 
         [Fact]
