@@ -119,13 +119,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                     try
                     {
                         (db as DatabaseBase).Database.BeginTransaction(IsolationLevel.ReadUncommitted);
-                        //Data Base Configuration
-                        DataConfigSection dbSection = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                         string sqlTemp = "EXECUTE DELETEDATAUTOJURNALPROFIT '{0}', '{1}', '{2}', '{3}', '{4}' ";
                         sqlTemp = string.Format(sqlTemp, QuoteSqlValue(year), QuoteSqlValue(periode), QuoteSqlValue(company), GLEliminate, GLEliminateEquity);
-                        DbParameter[] paramTemp = new DbParameter[0];
-                        DbParameter[] outParamTemp = new DbParameter[0];
-                        DbAccess dbaccessTemp = new DbAccess(dbSection.DatabaseType, dbSection.Server, dbSection.Database, dbSection.User, dbSection.Password);
                         sbSQLTemp.Append(sqlTemp);
                         dtTempData = db.GetDataDictionaryByQuery(sbSQLTemp.ToString(), ref retMsg);
                         retMsg = string.Empty;

@@ -68,19 +68,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                     ls_number = ls_ZeroText.Substring(0, ls_ZeroText.Length - ls_number.Length) + ls_number;
 
                     StringBuilder lsb_Query1 = new StringBuilder();
-                    System.Configuration.ConfigurationSection appConfigs = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                    DataConfigSection DBConfig = appConfigs as DataConfigSection;
                     string ls_Query1 = string.Format("UPDATE PCMBSENTERPRISENUMBERDOC SET CurrentID = '" + ls_number + "' , ChangeBy = '" + EscapeSql(userData.UserName) + "' , ChangeDate = '" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' WHERE TableName = 'PTRFINANCEHEAD' ");
 
                     lsb_Query1.Append(ls_Query1);
                     DbParameter[] larrArgParam = new DbParameter[] { };
-                    DbParameter[] larrOutParam = new DbParameter[] { };
-                    DbAccess LoDbAccess = new DbAccess(DBConfig.DatabaseType,
-                                                   DBConfig.Server,
-                                                   DBConfig.Database,
-                                                   DBConfig.User,
-                                                   DBConfig.Password);
                     result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query1.ToString(), larrArgParam);
 
                     lopDict.AddRange(result);
@@ -92,16 +83,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 StringBuilder lsb_Query2 = new StringBuilder();
 
-                System.Configuration.ConfigurationSection appConfigs2 = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                DataConfigSection DBConfig2 = appConfigs2 as DataConfigSection;
                 DbParameter[] larrArgParam2 = new DbParameter[] { };
-                DbParameter[] larrOutParam2 = new DbParameter[] { };
-                DbAccess LoDbAccess2 = new DbAccess(DBConfig2.DatabaseType,
-                                                   DBConfig2.Server,
-                                                   DBConfig2.Database,
-                                                   DBConfig2.User,
-                                                   DBConfig2.Password);
 
 
                 string ls_Query2 = string.Format("INSERT INTO [dbo].[PTRFINANCEHEAD] ([DocNo],[DocType],[DocDate],[DocStatus],[Description],[FiscalYear],[FiscalPeriod],[CompanyID] ,[IntDocRef],[BusinessUnit],[PostingDate],[Curency],[CreateBy],[CreateDate],[ChangeBy],[ChangeDate] ,[CustomerID],[InvoiceNumber],[FakturNumber],[TransTypeRef],[DocTypeRef],[DocIDRef],[DocItemRef] ,[ProcessID]) VALUES ('" + ls_number + "' ,'AP' ,'" + EscapeSql(DocDate) + "' ,'" + 1 + "' ,'" + EscapeSql(RCSPDescription) + "' ,LEFT('" + EscapeSql(DocDate) + "',4) ,SUBSTRING('" + EscapeSql(DocDate) + "',5,2) ,'" + EscapeSql(CompanyID) + "' ,'" + EscapeSql(RCSPID) + "' ,'" + EscapeSql(BusinessUnit) + "' ,'" + EscapeSql(DocDate) + "' ,'" + EscapeSql(Currency) + "' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ,'" + EscapeSql(CustomerID) + "' ,'' ,'' ,'" + EscapeSql(TransType) + "' ,'RCSP' ,'" + EscapeSql(RCSPID) + "' ,'"+ EscapeSql(DocItemRef) + "' ,'"+ EscapeSql(ProcessID) + "' )");
@@ -165,12 +147,6 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                         DataConfigSection DBConfig90 = appConfigs90 as DataConfigSection;
                         DbParameter[] larrArgParam90 = new DbParameter[] { };
-                        DbParameter[] larrOutParam90 = new DbParameter[] { };
-                        DbAccess LoDbAccess90 = new DbAccess(DBConfig2.DatabaseType,
-                                                       DBConfig2.Server,
-                                                       DBConfig2.Database,
-                                                       DBConfig2.User,
-                                                       DBConfig2.Password);
 
 
                         string ls_Query9 = string.Format("INSERT INTO [dbo].[PTRFINANCEITEM] ([DocNo],[DocItemID],[FiscalYear],[FiscalPeriod],[CompanyID],[DocItemRef],[BusinessUnit] ,[DKFlag],[AccountGroup],[GLAccountID],[Currency],[SubLedgerType],[SubLedgerID] ,[CostCenter],[ProductID],[CreateBy],[CreateDate],[ChangeBy],[ChangeDate] ,[AmountDebet],[AmountCredit],[AmountDebetCompCurr],[AmountCreditCompCurr] ,[CompanyCurrency],[ItemStatus]) VALUES ( '" + ls_number + "' ,'" + liSeqNo + "' ,LEFT('"+ EscapeSql(DocDate) + "',4) ,SUBSTRING('" + EscapeSql(DocDate) + "',5,2) ,'" + EscapeSql(CompanyID) + "' ,'' ,'" + EscapeSql(BusinessUnit) + "' ,'" + ldic_Detail["D/K"].ToString() + "' ,'" + ldic_Detail["AccountGroup"].ToString() + "' ,'" + ls_SubLedger + "' ,'IDR' ,'' ,'' ,'' ,'' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ," + ls_AmountDebet + " ," + ls_AmountCredit + " ," + ls_AmountDebet + " ," + ls_AmountCredit + " ,'IDR' ,'0' )");

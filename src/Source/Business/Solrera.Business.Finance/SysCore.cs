@@ -76,7 +76,6 @@ namespace SoldeVex.PriveBex.Business.Finance
         public void GenerateAR(string TransType, string DocType, string GICUID, string ProcessID, string CompanyID, string BusinessUnit, string CustomerID, string DocDate, string GICUDescription, string Currency, decimal pajak, decimal ar, decimal income, decimal map, string DocItemRef, string Token)
         {
             UserData userData = UserData.GetByToken(Token);
-            string cekErr = string.Empty;
             string msgErr = string.Empty;
             IDatabase _database = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> tblProcerr = new List<Dictionary<string, object>>();
@@ -107,7 +106,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                     newSeq = (long.Parse(currSeq) + 1).ToString();
                     newSeq = nol.Substring(0, nol.Length - newSeq.Length) + newSeq;
                     StringBuilder myQueryNew = new StringBuilder();
-                    DataConfigSection section = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                     string updQEnum = string.Format("UPDATE PCMBSENTERPRISENUMBERDOC SET CurrentID = {0} , ChangeBy = {1} , ChangeDate = {2} WHERE TableName = {3} ",
                                         "@CurrentID", "@UserName", "@ChangeDate", "@TableName");
 
@@ -118,8 +116,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                 SqlParam("@ChangeDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now)),
                                                 SqlParam("@TableName", "PTRFINANCEHEAD")
                                         };
-                    DbParameter[] paramsQEnum = new DbParameter[0];
-                    DbAccess accessQEnum = new DbAccess(section.DatabaseType, section.Server, section.Database, section.User, section.Password);
 
                     myQueryNew.Append(updQEnum);
 
@@ -128,7 +124,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                 }
 
                 StringBuilder myQuery = new StringBuilder();
-                DataConfigSection section2 = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                 DbParameter[] dbParamsQuery = new DbParameter[]
                                     {
                                             SqlParam("@DocNo", newSeq),
@@ -147,8 +142,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                                             SqlParam("@DocItemRef", DocItemRef),
                                             SqlParam("@ProcessID", ProcessID)
                                     };
-                DbParameter[] paramsQ = new DbParameter[0];
-                DbAccess accessQ = new DbAccess(section2.DatabaseType, section2.Server, section2.Database, section2.User, section2.Password);
 
                 //Mapping Untuk Header
                 string queryinGICU = "INSERT INTO [dbo].[PTRFINANCEHEAD] " +
@@ -203,7 +196,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
 
                         StringBuilder myQueryAR = new StringBuilder();
-                        DataConfigSection section = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                         DbParameter[] dbParamsQueryAR = new DbParameter[]
                                             {
                                                     SqlParam("@DocNo", newSeq),
@@ -221,8 +213,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                     SqlParam("@AmountDebet", debit),
                                                     SqlParam("@AmountCredit", credit)
                                             };
-                        DbParameter[] paramsQAR = new DbParameter[0];
-                        DbAccess accessQueryAR = new DbAccess(section.DatabaseType, section.Server, section.Database, section.User, section.Password);
 
                         string queryItemProduct = "INSERT INTO [dbo].[PTRFINANCEITEM] " +
                                                   "([DocNo],[DocItemID],[FiscalYear],[FiscalPeriod],[CompanyID],[DocItemRef],[BusinessUnit] " +
@@ -257,7 +247,6 @@ namespace SoldeVex.PriveBex.Business.Finance
         public void GenerateGL(string TransType, string DocType, string GICUID, string ProcessID, string CompanyID, string BusinessUnit, string CustomerID, string DocDate, string GICUDescription, string Currency, decimal pajak, decimal ar, decimal income, decimal map, string DocItemRef, string Token)
         {
             UserData userData = UserData.GetByToken(Token);
-            string cekErr = string.Empty;
             string msgErr = string.Empty;
             IDatabase _database = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> tblProcerr = new List<Dictionary<string, object>>();
@@ -288,7 +277,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                     newSeq = (long.Parse(currSeq) + 1).ToString();
                     newSeq = nol.Substring(0, nol.Length - newSeq.Length) + newSeq;
                     StringBuilder myQueryNew = new StringBuilder();
-                    DataConfigSection section = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                     string updQEnum = string.Format("UPDATE PCMBSENTERPRISENUMBERDOC SET CurrentID = {0} , ChangeBy = {1} , ChangeDate = {2} WHERE TableName = {3} ",
                                         "@CurrentID", "@UserName", "@ChangeDate", "@TableName");
 
@@ -299,8 +287,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                 SqlParam("@ChangeDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now)),
                                                 SqlParam("@TableName", "PTRFINANCEHEAD")
                                         };
-                    DbParameter[] paramsQEnum = new DbParameter[0];
-                    DbAccess accessQEnum = new DbAccess(section.DatabaseType, section.Server, section.Database, section.User, section.Password);
 
                     myQueryNew.Append(updQEnum);
 
@@ -309,7 +295,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                 }
 
                 StringBuilder myQuery = new StringBuilder();
-                DataConfigSection section2 = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                 DbParameter[] dbParamsQuery = new DbParameter[]
                                     {
                                             SqlParam("@DocNo", newSeq),
@@ -328,8 +313,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                                             SqlParam("@DocItemRef", DocItemRef),
                                             SqlParam("@ProcessID", ProcessID)
                                     };
-                DbParameter[] paramsQ = new DbParameter[0];
-                DbAccess accessQ = new DbAccess(section2.DatabaseType, section2.Server, section2.Database, section2.User, section2.Password);
 
                 //Mapping Untuk Header
                 string queryinGICU = "INSERT INTO [dbo].[PTRFINANCEHEAD] " +
@@ -384,7 +367,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
 
                         StringBuilder myQueryAR = new StringBuilder();
-                        DataConfigSection section = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                         DbParameter[] dbParamsQueryAR = new DbParameter[]
                                             {
                                                     SqlParam("@DocNo", newSeq),
@@ -402,8 +384,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                     SqlParam("@AmountDebet", debit),
                                                     SqlParam("@AmountCredit", credit)
                                             };
-                        DbParameter[] paramsQAR = new DbParameter[0];
-                        DbAccess accessQueryAR = new DbAccess(section.DatabaseType, section.Server, section.Database, section.User, section.Password);
 
                         string queryItemProduct = "INSERT INTO [dbo].[PTRFINANCEITEM] " +
                                                   "([DocNo],[DocItemID],[FiscalYear],[FiscalPeriod],[CompanyID],[DocItemRef],[BusinessUnit] " +
