@@ -98,11 +98,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             return result;
         }
 
-        private static string QuoteSqlValue(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         public void ClosingBalance(string company, string periode, string year, string Token)
         {
             string retMsg = string.Empty;
@@ -120,7 +115,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     {
                         (db as DatabaseBase).Database.BeginTransaction(IsolationLevel.ReadUncommitted);
                         string sqlTemp = "EXECUTE DELETEDATAUTOJURNALPROFIT '{0}', '{1}', '{2}', '{3}', '{4}' ";
-                        sqlTemp = string.Format(sqlTemp, QuoteSqlValue(year), QuoteSqlValue(periode), QuoteSqlValue(company), GLEliminate, GLEliminateEquity);
+                        sqlTemp = string.Format(sqlTemp, EscapeSql(year), EscapeSql(periode), EscapeSql(company), GLEliminate, GLEliminateEquity);
                         sbSQLTemp.Append(sqlTemp);
                         dtTempData = db.GetDataDictionaryByQuery(sbSQLTemp.ToString(), ref retMsg);
                         retMsg = string.Empty;
@@ -134,9 +129,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                         GlProfit = dictPro.FirstOrDefault()["GlAccount"].ToString();
 
                         string sqlBalanceCurrent = " SELECT (FiscalYear+FiscalPeriod) AS FiscalPeriodYear, FiscalPeriod,FiscalYear ,CompanyID ,BusinessUnit,GLAccountID AS GlAccount, Currency,  CompanyCurrency,SUM(AmountDebet) AS AmountDebet ,SUM(AmountCredit) AS AmountCredit ,  SUM(AmountDebetCompCurr) AS AmountDebetCompCurr , SUM(AmountCreditCompCurr) AS AmountCreditCompCurr  , BusinessUnit, CostCenter, SLID, SLType  FROM  PTRFILOPOSTING WITH(NOLOCK)  WHERE FiscalPeriod = '{0}' AND FiscalYear = '{1}' AND CompanyID = '{2}' AND GLAccountID <> '{3}'  GROUP BY FiscalPeriod,FiscalYear,CompanyID,BusinessUnit, GLAccountID,Currency,CompanyCurrency  , BusinessUnit, CostCenter, SLID, SLType ";
-                        sqlBalanceCurrent = string.Format(sqlBalanceCurrent, QuoteSqlValue(periode), QuoteSqlValue(year), QuoteSqlValue(company), QuoteSqlValue(GlProfit));
+                        sqlBalanceCurrent = string.Format(sqlBalanceCurrent, EscapeSql(periode), EscapeSql(year), EscapeSql(company), EscapeSql(GlProfit));
                         List<Dictionary<string, object>> dtTrxBalanceCurrent = db.GetDataDictionaryByQuery(sqlBalanceCurrent.ToString(), ref retMsg).ToList();
-                        string sqlComplistClosing = string.Format(" EXEC PFILOGETACCCOMPCLOSING '{0}', '{1}','{2}' ", QuoteSqlValue(company), QuoteSqlValue(year), QuoteSqlValue(periode));
+                        string sqlComplistClosing = string.Format(" EXEC PFILOGETACCCOMPCLOSING '{0}', '{1}','{2}' ", EscapeSql(company), EscapeSql(year), EscapeSql(periode));
                         List<Dictionary<string, object>> dtTrxComplistClosing = db.GetDataDictionaryByQuery(sqlComplistClosing.ToString(), ref retMsg).ToList();
                         whereGetGLProfit.Clear();
                         List<Dictionary<string, object>> GLAccount = db.GetData("PCMFILOCOAGL", whereGetGLProfit).ToList();

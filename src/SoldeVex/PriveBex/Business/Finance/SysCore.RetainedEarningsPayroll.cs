@@ -14,11 +14,6 @@ namespace SoldeVex.PriveBex.Business.Finance
 {
     public partial class SysCore
     {
-        private static string EscapeSqlValue(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         public string GenerateJurnalLabaDitahan(string FiscalYear, string FiscalPeriod
                 , string CompanyID, string CostCenter, string BusinessUnit, string Currency, string CompCurrency, decimal AmountProfit, decimal AmoutProfitComp, string Token)
         {
@@ -282,9 +277,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                 string sqlUpdateAccControlw = string.Format("  UPDATE PTRACCCONTROL "
                                         + " SET [Status] = 'O' "
                                         + " WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' "
-                                        , EscapeSqlValue(CompanyID)
-                                        , EscapeSqlValue(FiscalYear)
-                                        , EscapeSqlValue(FiscalPeriod));
+                                        , EscapeSql(CompanyID)
+                                        , EscapeSql(FiscalYear)
+                                        , EscapeSql(FiscalPeriod));
 
                 DbParameter[] paramsw = new DbParameter[] { };
                 DbParameter[] resultParamsw = new DbParameter[] { };
@@ -310,9 +305,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                 string sqlUpdateAccControlc = string.Format("  UPDATE PTRACCCONTROL "
                                         + " SET [Status] = 'C' "
                                         + " WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' "
-                                        , EscapeSqlValue(CompanyID)
-                                        , EscapeSqlValue(FiscalYear)
-                                        , EscapeSqlValue(FiscalPeriod));
+                                        , EscapeSql(CompanyID)
+                                        , EscapeSql(FiscalYear)
+                                        , EscapeSql(FiscalPeriod));
 
                 DbParameter[] paramsc = new DbParameter[] { };
                 DbParameter[] resultParamsc = new DbParameter[] { };
@@ -329,7 +324,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 errMessage1 = ex.Message;
                 (dba as DatabaseBase).Database.RollBackTransaction();
-                dba.GetDataDictionaryByQuery(string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSqlValue(CompanyID), EscapeSqlValue(FiscalYear), EscapeSqlValue(FiscalPeriod)), ref errMsg);
+                dba.GetDataDictionaryByQuery(string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSql(CompanyID), EscapeSql(FiscalYear), EscapeSql(FiscalPeriod)), ref errMsg);
                 throw;
             }
             return result;
@@ -363,9 +358,9 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 //execute procedure save sp to gl
                 var sqlProposeJournal = string.Format(
-                    "EXECUTE PRPTPYPOSTTOGLTOFINANCE '" + EscapeSqlValue(CompanyID) + "', '" + EscapeSqlValue(PayGroup) + "', '" + EscapeSqlValue(EmployeeArea) + "', '" + EscapeSqlValue(CostCenter)
-                    + "', '" + EscapeSqlValue(EmployeeID) + "', '" + EscapeSqlValue(RunPeriod) + "', '"
-                    + EscapeSqlValue(MenuID) + "', '" + EscapeSqlValue(UserID) + "', '0', '" + EscapeSqlValue(PostingDate) + "' "
+                    "EXECUTE PRPTPYPOSTTOGLTOFINANCE '" + EscapeSql(CompanyID) + "', '" + EscapeSql(PayGroup) + "', '" + EscapeSql(EmployeeArea) + "', '" + EscapeSql(CostCenter)
+                    + "', '" + EscapeSql(EmployeeID) + "', '" + EscapeSql(RunPeriod) + "', '"
+                    + EscapeSql(MenuID) + "', '" + EscapeSql(UserID) + "', '0', '" + EscapeSql(PostingDate) + "' "
                     );
 
                 DataConfigSection sectionProposeJournal = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
@@ -623,7 +618,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             }
         }
 
-        #region Nonjob2
         public void UpdateHeader(int Id, string Status, ref SolreraMessage Message)
         {
             try
@@ -671,6 +665,5 @@ namespace SoldeVex.PriveBex.Business.Finance
                 Message.text = ex.InnerException == null ? ex.Message : ex.InnerException.InnerException == null ? ex.InnerException.Message : ex.InnerException.InnerException.Message;
             }
         }
-        #endregion
     }
 }
