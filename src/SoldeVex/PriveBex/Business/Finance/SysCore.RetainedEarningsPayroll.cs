@@ -24,13 +24,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             string errMessage1 = string.Empty;
             string result = string.Empty;
 
-            StringBuilder strError = new StringBuilder();
             IDatabase dba = DatabaseFactory.Create();
             
-            IEnumerable<Dictionary<string, object>> results = new List<Dictionary<string, object>>();
-
-            List<Dictionary<string, object>> ResultBook = new List<Dictionary<string, object>>();
-
             try
             {
                 //ambil parameter genparam
@@ -137,7 +132,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 {
                     Dictionary<string, object> ListAndNameOfTheTableItem = new Dictionary<string, object>();
 
-                    var jk = genParamDatas["Value2"].ToString();
+                    var dkType = genParamDatas["Value2"].ToString();
 
                     var gl = genParamDatas["Value1"].ToString();
 
@@ -170,7 +165,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             }
                             else if (a == "DKFlag")
                             {
-                                TemporaryArrayForItem[a] = jk;
+                                TemporaryArrayForItem[a] = dkType;
                             }
 
                             else if (a == "Currency")
@@ -191,7 +186,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             }
                             else if (a == "AmountDebet")
                             {
-                                if (jk == "D")
+                                if (dkType == "D")
                                 {
                                     TemporaryArrayForItem[a] = AmountProfit;
                                 }
@@ -203,7 +198,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             }
                             else if (a == "AmountCredit")
                             {
-                                if (jk == "C")
+                                if (dkType == "C")
                                 {
                                     TemporaryArrayForItem[a] = AmountProfit;
                                 }
@@ -214,7 +209,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             }
                             else if (a == "AmountDebetCompCurr")
                             {
-                                if (jk == "D")
+                                if (dkType == "D")
                                 {
                                     TemporaryArrayForItem[a] = AmoutProfitComp;
                                 }
@@ -226,7 +221,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             }
                             else if (a == "AmountCreditCompCurr")
                             {
-                                if (jk == "C")
+                                if (dkType == "C")
                                 {
                                     TemporaryArrayForItem[a] = AmoutProfitComp;
                                 }
@@ -271,7 +266,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     ListArrayDocItem.Add(ListAndNameOfTheTableItem);
                 }
                 IEnumerable<Dictionary<string, object>> myNewResults = new List<Dictionary<string, object>>();
-                StringBuilder strErrorNew = new StringBuilder();
+                StringBuilder queryOpen = new StringBuilder();
                 DataConfigSection sectionNew = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
 
                 string sqlUpdateAccControlw = string.Format("  UPDATE PTRACCCONTROL "
@@ -284,10 +279,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 DbParameter[] paramsw = new DbParameter[] { };
                 DbParameter[] resultParamsw = new DbParameter[] { };
                 DbAccess dbAccess = new DbAccess(sectionNew.DatabaseType, sectionNew.Server, sectionNew.Database, sectionNew.User, sectionNew.Password);
-                strErrorNew.Append(sqlUpdateAccControlw);
-                dbAccess.ExecuteNonQuery(paramsw, ref resultParamsw, true, strErrorNew.ToString(), ref errMessage);
+                queryOpen.Append(sqlUpdateAccControlw);
+                dbAccess.ExecuteNonQuery(paramsw, ref resultParamsw, true, queryOpen.ToString(), ref errMessage);
 
-                myNewResults = dbAccess.ExecuteToDictionary(paramsw, ref resultParamsw, strErrorNew.ToString(), ref errMessage);
+                myNewResults = dbAccess.ExecuteToDictionary(paramsw, ref resultParamsw, queryOpen.ToString(), ref errMessage);
 
                 errMessage = string.Empty;
                 
@@ -299,7 +294,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 }
 
                 IEnumerable<Dictionary<string, object>> myNewResultsC = new List<Dictionary<string, object>>();
-                StringBuilder strErrorNewC = new StringBuilder();
+                StringBuilder queryClose = new StringBuilder();
                 DataConfigSection section = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
 
                 string sqlUpdateAccControlc = string.Format("  UPDATE PTRACCCONTROL "
@@ -312,10 +307,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 DbParameter[] paramsc = new DbParameter[] { };
                 DbParameter[] resultParamsc = new DbParameter[] { };
                 DbAccess dbAccessc = new DbAccess(section.DatabaseType, section.Server, section.Database, section.User, section.Password);
-                strErrorNewC.Append(sqlUpdateAccControlc);
-                dbAccessc.ExecuteNonQuery(paramsc, ref resultParamsc, true, strErrorNewC.ToString(), ref errMessage);
+                queryClose.Append(sqlUpdateAccControlc);
+                dbAccessc.ExecuteNonQuery(paramsc, ref resultParamsc, true, queryClose.ToString(), ref errMessage);
 
-                myNewResultsC = dbAccessc.ExecuteToDictionary(paramsc, ref resultParamsc, strErrorNewC.ToString(), ref errMessage);
+                myNewResultsC = dbAccessc.ExecuteToDictionary(paramsc, ref resultParamsc, queryClose.ToString(), ref errMessage);
 
                 errMessage = string.Empty;
 
@@ -339,7 +334,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             string errMsg = string.Empty;
             string errMessage = string.Empty;
 
-            StringBuilder strError = new StringBuilder();
             IDatabase dba = DatabaseFactory.Create();
 
             IEnumerable<Dictionary<string, object>> results = new List<Dictionary<string, object>>();
@@ -349,10 +343,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             SolreraMessage messageHeaderDoc = new SolreraMessage();
 
             string DocNoHeaderSave = string.Empty;
-
-            string GeneralParamPYtoFin = string.Empty;
-
-            string DescHead = string.Empty;
 
             try
             {
@@ -379,10 +369,8 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 foreach (var result in results)
                 {
-                    var aa = result;
-
-                    D = D + Convert.ToDecimal(aa["D"].ToString());
-                    C = C + Convert.ToDecimal(aa["C"].ToString());
+                    D = D + Convert.ToDecimal(result["D"].ToString());
+                    C = C + Convert.ToDecimal(result["C"].ToString());
                 }
 
                 if (D.ToString() != C.ToString())
@@ -394,26 +382,26 @@ namespace SoldeVex.PriveBex.Business.Finance
                 //get docHeader
 
                 //declare doc 
-                var aaa = new List<WhereClause>();
-                var mds = dba.GetData("PTRFINANCEHEAD", aaa);
-                var DocNoHeaders = mds.FirstOrDefault()["DocNo"].ToString();
+                var whereHead = new List<WhereClause>();
+                var financeHeads = dba.GetData("PTRFINANCEHEAD", whereHead);
+                var DocNoHeaders = financeHeads.FirstOrDefault()["DocNo"].ToString();
 
-                aaa.Clear();
+                whereHead.Clear();
 
-                aaa.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = DocNoHeaders });
+                whereHead.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = DocNoHeaders });
 
-                var mdssss = dba.GetData("PTRFINANCEHEAD", aaa);
+                var headerRows = dba.GetData("PTRFINANCEHEAD", whereHead);
 
-                var bbb = new List<WhereClause>();
+                var wherePayGroup = new List<WhereClause>();
 
-                bbb.Add(new WhereClause() { FieldName = "PayrollGroup", Operator = WhereClauseOperator.Equal, TargetValue = PayGroup });
+                wherePayGroup.Add(new WhereClause() { FieldName = "PayrollGroup", Operator = WhereClauseOperator.Equal, TargetValue = PayGroup });
 
-                var mmm = dba.GetData("PHRPYPGRUP", bbb);
+                var payGroup = dba.GetData("PHRPYPGRUP", wherePayGroup);
 
-                var ccc = new List<WhereClause>();
-                ccc.Add(new WhereClause() { FieldName = "Parameter", Operator = WhereClauseOperator.Equal, TargetValue = "PYTOFINANCEDESC" });
+                var whereDescription = new List<WhereClause>();
+                whereDescription.Add(new WhereClause() { FieldName = "Parameter", Operator = WhereClauseOperator.Equal, TargetValue = "PYTOFINANCEDESC" });
 
-                var genParamDescDatas = dba.GetData("PCMEPGENPARAM", ccc);
+                var genParamDescDatas = dba.GetData("PCMEPGENPARAM", whereDescription);
                 string DescValue = string.Empty;
 
                 if (genParamDescDatas.FirstOrDefault()["Value2"].ToString() == "Period")
@@ -422,24 +410,24 @@ namespace SoldeVex.PriveBex.Business.Finance
                 }
                 else if (genParamDescDatas.FirstOrDefault()["Value2"].ToString() == "PayGroup+Period")
                 {
-                    DescValue = genParamDescDatas.FirstOrDefault()["Value1"].ToString() + " " + mmm.FirstOrDefault()["PayrollGroupDescription"].ToString() + " " +
+                    DescValue = genParamDescDatas.FirstOrDefault()["Value1"].ToString() + " " + payGroup.FirstOrDefault()["PayrollGroupDescription"].ToString() + " " +
                         FiscalPeriodYear.ToString();
                 }
                 else if (genParamDescDatas.FirstOrDefault()["Value2"].ToString() == "PayGroup")
                 {
-                    DescValue = genParamDescDatas.FirstOrDefault()["Value1"].ToString() + " " + mmm.FirstOrDefault()["PayrollGroupDescription"].ToString();
+                    DescValue = genParamDescDatas.FirstOrDefault()["Value1"].ToString() + " " + payGroup.FirstOrDefault()["PayrollGroupDescription"].ToString();
                 }
                 else
                 {
                     DescValue = genParamDescDatas.FirstOrDefault()["Value1"].ToString();
                 }
 
-                var ddd = new List<WhereClause>();
-                ddd.Add(new WhereClause() { FieldName = "Parameter", Operator = WhereClauseOperator.Equal, TargetValue = "PYTOFINANCEDOCSTATUS" });
+                var whereDocStatus = new List<WhereClause>();
+                whereDocStatus.Add(new WhereClause() { FieldName = "Parameter", Operator = WhereClauseOperator.Equal, TargetValue = "PYTOFINANCEDOCSTATUS" });
 
-                var GeneraParamDatasaa = dba.GetData("PCMEPGENPARAM", ddd);
+                var docStatusParam = dba.GetData("PCMEPGENPARAM", whereDocStatus);
 
-                foreach (var headerOfData in mdssss)
+                foreach (var headerOfData in headerRows)
                 {
                     //inisiate column
 
@@ -453,7 +441,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         else if (a == "DocStatus")
                         {
-                            headerOfData[a] = GeneraParamDatasaa.FirstOrDefault()["Value1"].ToString();
+                            headerOfData[a] = docStatusParam.FirstOrDefault()["Value1"].ToString();
                         }
                         else if (a == "CompanyID")
                         {
@@ -520,88 +508,86 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 var hit = 0;
                 
-                foreach (var genParamDatas in ResultBook)
+                foreach (var journalRow in ResultBook)
                 {
                     //ini mau di cari docnunya
-                    var aaaa = new List<WhereClause>();
-                    var docNovalue = dba.GetData("PTRFINANCEITEM", aaaa);
-                    var itemDocNo = docNovalue.FirstOrDefault()["DocNo"].ToString();
+                    var whereItem = new List<WhereClause>();
+                    var financeItems = dba.GetData("PTRFINANCEITEM", whereItem);
+                    var itemDocNo = financeItems.FirstOrDefault()["DocNo"].ToString();
 
-                    aaaa.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = itemDocNo });
-                    aaaa.Add(new WhereClause() { FieldName = "DocItemID", Operator = WhereClauseOperator.Equal, TargetValue = "1" });
-                    var docItemValuee = dba.GetData("PTRFINANCEITEM", aaaa);
+                    whereItem.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = itemDocNo });
+                    whereItem.Add(new WhereClause() { FieldName = "DocItemID", Operator = WhereClauseOperator.Equal, TargetValue = "1" });
+                    var itemRows = dba.GetData("PTRFINANCEITEM", whereItem);
 
                     hit = hit + 1;
 
-                    foreach (var itemOfData in docItemValuee)
+                    foreach (var item in itemRows)
                     {
-                        var ss = itemOfData as Dictionary<string, object>;
-
                         //inisiate column
                         Dictionary<string, object> TemporaryArrayForItem = new Dictionary<string, object>();
 
-                        var l = ss.Keys.ToList();
+                        var l = item.Keys.ToList();
 
                         foreach (var a in l)
                         {
                             if (a == "CompanyID")
                             {
-                                ss[a] = CompanyID;
+                                item[a] = CompanyID;
                             }
                             else if (a == "DocItemID")
                             {
-                                ss[a] = hit.ToString();
+                                item[a] = hit.ToString();
                             }
                             else if (a == "GLAccountID")
                             {
-                                ss[a] = genParamDatas["gl_account"].ToString();
+                                item[a] = journalRow["gl_account"].ToString();
                             }
                             else if (a == "Currency")
                             {
-                                ss[a] = genParamDatas["currency"].ToString();
+                                item[a] = journalRow["currency"].ToString();
                             }
                             else if (a == "FiscalYear")
                             {
-                                ss[a] = RunPeriod.Substring(0, 4).ToString();
+                                item[a] = RunPeriod.Substring(0, 4).ToString();
                             }
                             else if (a == "FiscalPeriod")
                             {
-                                ss[a] = RunPeriod.Substring(4, 2).ToString();
+                                item[a] = RunPeriod.Substring(4, 2).ToString();
                             }
                             else if (a == "AmountDebet")
                             {
-                                ss[a] = Convert.ToDecimal(genParamDatas["D"].ToString());
+                                item[a] = Convert.ToDecimal(journalRow["D"].ToString());
                             }
                             else if (a == "AmountCredit")
                             {
-                                ss[a] = Convert.ToDecimal(genParamDatas["C"].ToString());
+                                item[a] = Convert.ToDecimal(journalRow["C"].ToString());
                             }
                             else if (a == "AmountDebetCompCurr")
                             {
-                                ss[a] = Convert.ToDecimal(genParamDatas["D"].ToString());
+                                item[a] = Convert.ToDecimal(journalRow["D"].ToString());
                             }
                             else if (a == "AmountCreditCompCurr")
                             {
-                                ss[a] = Convert.ToDecimal(genParamDatas["C"].ToString());
+                                item[a] = Convert.ToDecimal(journalRow["C"].ToString());
                             }
                             else if (a == "ExchangeRate")
                             {
-                                ss[a] = 0;
+                                item[a] = 0;
                             }
                             else
                             {
-                                ss[a] = "";
+                                item[a] = "";
                             }
                         }
 
-                        ss["FlagCrud"] = "I";
+                        item["FlagCrud"] = "I";
                         
-                        TemporaryArrayForItem.Add("PTRFINANCEITEM", ss);
+                        TemporaryArrayForItem.Add("PTRFINANCEITEM", item);
 
                         ListArrayDocItem.Add(TemporaryArrayForItem);
                     }
                 }
-                SaveDocument("FIN", "GL", mdssss, ListArrayDocItem, ActionSave.Create, false, false, Token, ref DocNoHeaderSave, ref messageHeaderDoc, "WinSvc");
+                SaveDocument("FIN", "GL", headerRows, ListArrayDocItem, ActionSave.Create, false, false, Token, ref DocNoHeaderSave, ref messageHeaderDoc, "WinSvc");
 
                 if (!string.IsNullOrWhiteSpace(messageHeaderDoc.text))
                 {
