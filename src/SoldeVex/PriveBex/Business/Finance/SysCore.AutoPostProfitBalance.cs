@@ -179,18 +179,18 @@ namespace SoldeVex.PriveBex.Business.Finance
 
         public int GetMaxProcessID()
         {
-            lock (o) {
+            lock (processIdLock) {
                 int retval = 0;
                 List<WhereClause> where = new List<WhereClause>();
                 List<string> fields = new List<string>();
                 fields.Add("MAX(ProcessID) AS Id");
 
-                var user = db.GetData("PCMFILOPOSTLOG", fields, where).FirstOrDefault();
-                if (user != null)
+                var maxRow = db.GetData("PCMFILOPOSTLOG", fields, where).FirstOrDefault();
+                if (maxRow != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(user["Id"].ToString()))
+                    if (!string.IsNullOrWhiteSpace(maxRow["Id"].ToString()))
                     {
-                        retval = Convert.ToInt32(user["Id"].ToString());
+                        retval = Convert.ToInt32(maxRow["Id"].ToString());
                     }
                 }
 
@@ -231,7 +231,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             //RegularDate Right Date Today
 
             DateTime day = DateConverter.Instance.DateStrDB8ToDatetime(PostingDate);
-            string regulardate = string.Empty;
+            string errMessage = string.Empty;
 
             List<Dictionary<string, object>> _gethead = new List<Dictionary<string, object>>();
 
@@ -263,7 +263,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 WHERE t.DocNo NOT IN ( SELECT DocNo FROM PCMFILOPOSTLOGDTL WHERE  Date = '{0}' AND Status = 'S' )  ", PostingDate, day.Day, EscapeSql(company));
 
 
-            _gethead = db.GetDataDictionaryByQuery(str_sql.ToString(), ref regulardate).ToList();
+            _gethead = db.GetDataDictionaryByQuery(str_sql.ToString(), ref errMessage).ToList();
 
             return _gethead;
         }

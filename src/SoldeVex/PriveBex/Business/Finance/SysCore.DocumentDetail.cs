@@ -20,7 +20,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             where.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
 
             IEnumerable<Dictionary<string, object>> transaction = db.GetData("PCMBSTRANSLIST", where);
-            Dictionary<string, object> headerItem = new Dictionary<string, object>();
+            Dictionary<string, object> detailItem = new Dictionary<string, object>();
             List<VDataCollection> detailRaw = detail.SelectMany(items => items).Select(item => new VDataCollection { Key = item.Key, Value = item.Value }).ToList();
 
             if (detailRaw.Count > 0)
@@ -40,8 +40,8 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     foreach (VDataCollection newItem in filteredDetailItems)
                     {
-                        headerItem = (Dictionary<string, object>)((object)(newItem.Value));
-                        dataDetail.Add(headerItem);
+                        detailItem = (Dictionary<string, object>)((object)(newItem.Value));
+                        dataDetail.Add(detailItem);
                     }
 
                     where.Clear();

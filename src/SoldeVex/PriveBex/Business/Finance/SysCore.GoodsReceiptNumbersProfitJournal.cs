@@ -48,17 +48,17 @@ namespace SoldeVex.PriveBex.Business.Finance
                 string ls_ZeroText = "";
                 string ls_number = "";
                 string ls_NumberSeq = "";
-                var ls_FieldNamefict = string.Empty;
+                var ls_FieldName = string.Empty;
 
                 var plc_docFinance = new List<WhereClause>();
                 plc_docFinance.Add(new WhereClause { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = "PTRFINANCEHEAD" });
-                var pdoc_RMDetail = Database.GetData("PCMBSENTERPRISENUMBERDOC", plc_docFinance).FirstOrDefault();
-                if (pdoc_RMDetail != null)
+                var pdoc_NumberDoc = Database.GetData("PCMBSENTERPRISENUMBERDOC", plc_docFinance).FirstOrDefault();
+                if (pdoc_NumberDoc != null)
                 {
-                    ls_NumberSeq = pdoc_RMDetail["CurrentID"].ToString();
-                    ls_FieldNamefict = pdoc_RMDetail["FieldName"].ToString();
+                    ls_NumberSeq = pdoc_NumberDoc["CurrentID"].ToString();
+                    ls_FieldName = pdoc_NumberDoc["FieldName"].ToString();
                 }
-                if (!string.IsNullOrEmpty(ls_FieldNamefict))
+                if (!string.IsNullOrEmpty(ls_FieldName))
                 {
                     for (int i = 0; i < ls_NumberSeq.Length; i++)
                     {
@@ -141,19 +141,16 @@ namespace SoldeVex.PriveBex.Business.Finance
 
 
 
-                        StringBuilder lsb_Query90 = new StringBuilder();
+                        StringBuilder lsb_QueryItem = new StringBuilder();
 
-                        System.Configuration.ConfigurationSection appConfigs90 = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                        DataConfigSection DBConfig90 = appConfigs90 as DataConfigSection;
-                        DbParameter[] larrArgParam90 = new DbParameter[] { };
+                        DbParameter[] larrArgParamItem = new DbParameter[] { };
 
 
-                        string ls_Query9 = string.Format("INSERT INTO [dbo].[PTRFINANCEITEM] ([DocNo],[DocItemID],[FiscalYear],[FiscalPeriod],[CompanyID],[DocItemRef],[BusinessUnit] ,[DKFlag],[AccountGroup],[GLAccountID],[Currency],[SubLedgerType],[SubLedgerID] ,[CostCenter],[ProductID],[CreateBy],[CreateDate],[ChangeBy],[ChangeDate] ,[AmountDebet],[AmountCredit],[AmountDebetCompCurr],[AmountCreditCompCurr] ,[CompanyCurrency],[ItemStatus]) VALUES ( '" + ls_number + "' ,'" + liSeqNo + "' ,LEFT('"+ EscapeSql(DocDate) + "',4) ,SUBSTRING('" + EscapeSql(DocDate) + "',5,2) ,'" + EscapeSql(CompanyID) + "' ,'' ,'" + EscapeSql(BusinessUnit) + "' ,'" + ldic_Detail["D/K"].ToString() + "' ,'" + ldic_Detail["AccountGroup"].ToString() + "' ,'" + ls_SubLedger + "' ,'IDR' ,'' ,'' ,'' ,'' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ," + ls_AmountDebet + " ," + ls_AmountCredit + " ," + ls_AmountDebet + " ," + ls_AmountCredit + " ,'IDR' ,'0' )");
+                        string ls_QueryItem = string.Format("INSERT INTO [dbo].[PTRFINANCEITEM] ([DocNo],[DocItemID],[FiscalYear],[FiscalPeriod],[CompanyID],[DocItemRef],[BusinessUnit] ,[DKFlag],[AccountGroup],[GLAccountID],[Currency],[SubLedgerType],[SubLedgerID] ,[CostCenter],[ProductID],[CreateBy],[CreateDate],[ChangeBy],[ChangeDate] ,[AmountDebet],[AmountCredit],[AmountDebetCompCurr],[AmountCreditCompCurr] ,[CompanyCurrency],[ItemStatus]) VALUES ( '" + ls_number + "' ,'" + liSeqNo + "' ,LEFT('"+ EscapeSql(DocDate) + "',4) ,SUBSTRING('" + EscapeSql(DocDate) + "',5,2) ,'" + EscapeSql(CompanyID) + "' ,'' ,'" + EscapeSql(BusinessUnit) + "' ,'" + ldic_Detail["D/K"].ToString() + "' ,'" + ldic_Detail["AccountGroup"].ToString() + "' ,'" + ls_SubLedger + "' ,'IDR' ,'' ,'' ,'' ,'' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ,'" + EscapeSql(userData.UserName) + "' ,'" + DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' ," + ls_AmountDebet + " ," + ls_AmountCredit + " ," + ls_AmountDebet + " ," + ls_AmountCredit + " ,'IDR' ,'0' )");
 
-                        lsb_Query90.Append(ls_Query9);
+                        lsb_QueryItem.Append(ls_QueryItem);
 
-                        result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query90.ToString(), larrArgParam90);
+                        result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_QueryItem.ToString(), larrArgParamItem);
 
                         lopDict.AddRange(result);
 
@@ -296,7 +293,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             string lr_err, lr_success;
             lr_err = string.Empty;
             lr_success = string.Empty;
-            string lr_FakturNo = string.Empty;
+            string lr_DocNo = string.Empty;
 
             StringBuilder lsb_Query = new StringBuilder();
 
@@ -313,7 +310,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 List<Dictionary<string, object>> ldic_Jurnal = Database.GetDataDictionaryByQuery(ls_Query.ToString(), ref lr_err).ToList();
 
                 SolreraMessage lMessage = new SolreraMessage();
-                string lr_InvoiceNo = string.Empty;
+                string ls_SavedDocNo = string.Empty;
 
                 #region Generate Header Information
                 string ls_QueryHeader = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEHEAD");
@@ -559,12 +556,12 @@ namespace SoldeVex.PriveBex.Business.Finance
                     , ActionSave.Create
                     , false
                     , false
-                    , Token, ref lr_InvoiceNo, ref lMessage, "WinSvc");
+                    , Token, ref ls_SavedDocNo, ref lMessage, "WinSvc");
                 if (!string.IsNullOrWhiteSpace(lMessage.text))
                 {
                     throw new Exception(lMessage.text);
                 }
-                lr_FakturNo = lr_InvoiceNo;
+                lr_DocNo = ls_SavedDocNo;
 
 
 
@@ -601,7 +598,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 Database.GetDataDictionaryByQuery(string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSql(CompanyID), EscapeSql(FiscalYear), EscapeSql(FiscalPeriod)), ref lr_err);
                 throw;
             }
-            return lr_FakturNo;
+            return lr_DocNo;
         }
 
         /// <summary>

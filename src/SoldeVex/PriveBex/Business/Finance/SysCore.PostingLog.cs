@@ -27,9 +27,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                 string runDate = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
 
                 //generate token id
-                IEnumerable<Dictionary<string, object>> logHizRes = db.GetData(logTableName, where);
-                if (logHizRes.Count() > 0)
-                    tokenId = logHizRes.Count() + 1;
+                IEnumerable<Dictionary<string, object>> logRows = db.GetData(logTableName, where);
+                if (logRows.Count() > 0)
+                    tokenId = logRows.Count() + 1;
                 
                 Id = tokenId;
 

@@ -23,7 +23,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             string cekErr = string.Empty;
             string msgErr = string.Empty;
             IDatabase _database = DatabaseFactory.Create();
-            IEnumerable<Dictionary<string, object>> tblProcerr = new List<Dictionary<string, object>>();
+            IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             try
             {
                 StringBuilder myQueryNew = new StringBuilder();
@@ -64,7 +64,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 myQueryNew.Append(updQ);
                 accessRunNew.ExecuteNonQuery(dbParamsRunNew, ref paramsRunNew, true, myQueryNew.ToString(), ref cekErr);
-                tblProcerr = accessRunNew.ExecuteToDictionary(dbParamsRunNew, ref paramsRunNew, myQueryNew.ToString(), ref cekErr);
+                result = accessRunNew.ExecuteToDictionary(dbParamsRunNew, ref paramsRunNew, myQueryNew.ToString(), ref cekErr);
             }
             catch (Exception ex)
             {
@@ -78,8 +78,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             UserData userData = UserData.GetByToken(Token);
             string msgErr = string.Empty;
             IDatabase _database = DatabaseFactory.Create();
-            IEnumerable<Dictionary<string, object>> tblProcerr = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> tblProcerrq = new List<Dictionary<string, object>>();
+            IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> resultRows = new List<Dictionary<string, object>>();
             try
             {
                 ((DbInstance)((DatabaseBase)_database).Database).BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
@@ -119,8 +119,8 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     myQueryNew.Append(updQEnum);
 
-                    tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
-                    tblProcerrq.AddRange(tblProcerr);
+                    result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
+                    resultRows.AddRange(result);
                 }
 
                 StringBuilder myQuery = new StringBuilder();
@@ -159,8 +159,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                                      "@ProcessID " +
                                      ")";
                 myQuery.Append(queryinGICU);
-                tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
-                tblProcerrq.AddRange(tblProcerr);
+                result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
+                resultRows.AddRange(result);
 
                 clauses.Clear();
                 clauses.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = "AR" });
@@ -226,8 +226,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                   ",@DKFlag ,@AccountGroup ,@GLAccountID ,'IDR' ,'' ,'' ,'' ,'' ,@CreateBy ,@CreateDate ,@ChangeBy ,@ChangeDate " +
                                                   ", @AmountDebet, @AmountCredit, @AmountDebet, @AmountCredit ,'IDR' ,'0' )";
                         myQueryAR.Append(queryItemProduct);
-                        tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
-                        tblProcerrq.AddRange(tblProcerr);
+                        result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
+                        resultRows.AddRange(result);
                     }
                 }
                 ((DbInstance)((DatabaseBase)_database).Database).CommitTransaction();
@@ -249,8 +249,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             UserData userData = UserData.GetByToken(Token);
             string msgErr = string.Empty;
             IDatabase _database = DatabaseFactory.Create();
-            IEnumerable<Dictionary<string, object>> tblProcerr = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> tblProcerrq = new List<Dictionary<string, object>>();
+            IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> resultRows = new List<Dictionary<string, object>>();
             try
             {
                 ((DbInstance)((DatabaseBase)_database).Database).BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
@@ -290,8 +290,8 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     myQueryNew.Append(updQEnum);
 
-                    tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
-                    tblProcerrq.AddRange(tblProcerr);
+                    result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
+                    resultRows.AddRange(result);
                 }
 
                 StringBuilder myQuery = new StringBuilder();
@@ -330,8 +330,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                                      "@ProcessID " +
                                      ")";
                 myQuery.Append(queryinGICU);
-                tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
-                tblProcerrq.AddRange(tblProcerr);
+                result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
+                resultRows.AddRange(result);
 
                 clauses.Clear();
                 clauses.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = "GL" });
@@ -397,8 +397,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                   ",@DKFlag ,@AccountGroup ,@GLAccountID ,'IDR' ,'' ,'' ,'' ,'' ,@CreateBy ,@CreateDate ,@ChangeBy ,@ChangeDate " +
                                                   ", @AmountDebet, @AmountCredit, @AmountDebet, @AmountCredit ,'IDR' ,'0' )";
                         myQueryAR.Append(queryItemProduct);
-                        tblProcerr = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
-                        tblProcerrq.AddRange(tblProcerr);
+                        result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
+                        resultRows.AddRange(result);
                     }
                 }
                 ((DbInstance)((DatabaseBase)_database).Database).CommitTransaction();

@@ -17,7 +17,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             refDoc.Header = new Dictionary<string, object>();
             refDoc.Items = new List<Dictionary<string, object>>();
 
-            Dictionary<string, object> whereHeader = new Dictionary<string, object>();
+            Dictionary<string, object> refHeader = new Dictionary<string, object>();
 
             List<Dictionary<string, object>> dtSO = new List<Dictionary<string, object>>();
 
@@ -38,10 +38,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 Operator = WhereClauseOperator.Equal,
                 TargetValue = transType
             });
-            var dtTransType1 = db.GetData("PCMBSTRANSHEADER", whereTable).FirstOrDefault();
-            if (dtTransType1 != null)
+            var dtTransHeader = db.GetData("PCMBSTRANSHEADER", whereTable).FirstOrDefault();
+            if (dtTransHeader != null)
             {
-                tableSrc = dtTransType1["TableName"].ToString();
+                tableSrc = dtTransHeader["TableName"].ToString();
             }
             whereTable.Clear();
             whereTable.Add(new WhereClause()
@@ -50,10 +50,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 Operator = WhereClauseOperator.Equal,
                 TargetValue = transTypeRef
             });
-            var dtTransType2 = db.GetData("PCMBSTRANSHEADER", whereTable).FirstOrDefault();
-            if (dtTransType2 != null)
+            var dtTransHeaderRef = db.GetData("PCMBSTRANSHEADER", whereTable).FirstOrDefault();
+            if (dtTransHeaderRef != null)
             {
-                tableDest = dtTransType2["TableName"].ToString();
+                tableDest = dtTransHeaderRef["TableName"].ToString();
             }
             //Table item destination
             whereTable.Clear();
@@ -69,10 +69,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 Operator = WhereClauseOperator.Equal,
                 TargetValue = "1"
             });
-            var dtTransType3 = db.GetData("PCMBSTRANSLIST", whereTable).FirstOrDefault();
-            if (dtTransType3 != null)
+            var dtTransList = db.GetData("PCMBSTRANSLIST", whereTable).FirstOrDefault();
+            if (dtTransList != null)
             {
-                tableItemDest = dtTransType3["TableName"].ToString();
+                tableItemDest = dtTransList["TableName"].ToString();
             }
             //Table item source
             whereTable.Clear();
@@ -106,10 +106,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                 Operator = WhereClauseOperator.Equal,
                 TargetValue = tableItem
             });
-            var dtTransType4 = db.GetData("PCMBSDOCREFITEM", whereTable).FirstOrDefault();
-            if (dtTransType4 != null)
+            var dtDocRefItem = db.GetData("PCMBSDOCREFITEM", whereTable).FirstOrDefault();
+            if (dtDocRefItem != null)
             {
-                tableItemSrc = dtTransType4["TableItemRef"].ToString();
+                tableItemSrc = dtDocRefItem["TableItemRef"].ToString();
             }
             if (!string.IsNullOrWhiteSpace(tableDest))
             {
@@ -120,7 +120,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     Operator = WhereClauseOperator.Equal,
                     TargetValue = docNo
                 });
-                whereHeader = db.GetData(tableDest, whereTable).FirstOrDefault() ?? whereHeader;
+                refHeader = db.GetData(tableDest, whereTable).FirstOrDefault() ?? refHeader;
             }
             #endregion
             tableItemDest = tableItem;
@@ -361,9 +361,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                         {
                             refDoc.Header[kField] = dtSO.FirstOrDefault()?["StockAllocation"].ToString();
                         }
-                        else if (whereHeader.ContainsKey(kFieldRef))
+                        else if (refHeader.ContainsKey(kFieldRef))
                         {
-                            refDoc.Header[kField] = whereHeader[kFieldRef].ToString();
+                            refDoc.Header[kField] = refHeader[kFieldRef].ToString();
                         }
                     }
             }
@@ -413,9 +413,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                     string kField = k1["ItemField"].ToString();
                     string kFieldRef = k1["ItemFieldRef"].ToString();
 
-                    if (whereHeader.ContainsKey(kFieldRef))
+                    if (refHeader.ContainsKey(kFieldRef))
                     {
-                        refDoc.Header[kField] = whereHeader[kFieldRef].ToString();
+                        refDoc.Header[kField] = refHeader[kFieldRef].ToString();
                     }
                 }
                 refDoc.Header["TransTypeRef"] = transTypeRef;

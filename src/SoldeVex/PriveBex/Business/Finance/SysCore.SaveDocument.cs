@@ -40,7 +40,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 {
                     UserData user = UserData.GetByToken(Token);
                     string table = transHeader["TableName"].ToString();
-                    #region Execute Method Pre FIFO
+                    #region Execute Method Pre FILO
 
                      Dictionary<string, object> param = new Dictionary<string, object>();
                      param.Add("db", this.db);
@@ -61,17 +61,17 @@ namespace SoldeVex.PriveBex.Business.Finance
                     IEnumerable<Dictionary<string, object>> msysmethod = this.db.GetData("PCMEPSYSACTMETH", wc);
 
                     string dllName = "";
-                    string namaClass = "";
-                    string method = "";
+                    string namespaceName = "";
+                    string className = "";
                     string methodDesc = "";
                     foreach (Dictionary<string, object> mm in msysmethod)
                     {
                         dllName = mm["DllName"].ToString();
-                        namaClass = mm["Namespace"].ToString();
-                        method = mm["ClassName"].ToString();
+                        namespaceName = mm["Namespace"].ToString();
+                        className = mm["ClassName"].ToString();
                         string methodName = mm["MethodName"].ToString();
                         methodDesc = mm["MethodDesc"].ToString();
-                        string fullName = string.Format("{0}.{1}", namaClass, method);
+                        string fullName = string.Format("{0}.{1}", namespaceName, className);
 
                         try
                         {
@@ -108,7 +108,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                     }
 
-                    #region Execute Method Post FIFO
+                    #region Execute Method Post FILO
 
                     wc.Clear();
                     wc.Add(new WhereClause
@@ -121,11 +121,11 @@ namespace SoldeVex.PriveBex.Business.Finance
                     foreach (Dictionary<string, object> mm in msysmethods)
                     {
                         dllName = mm["DllName"].ToString();
-                        namaClass = mm["Namespace"].ToString();
-                        method = mm["ClassName"].ToString();
+                        namespaceName = mm["Namespace"].ToString();
+                        className = mm["ClassName"].ToString();
                         string methodName = mm["MethodName"].ToString();
                         methodDesc = mm["MethodDesc"].ToString();
-                        string fullName = string.Format("{0}.{1}", namaClass, method);
+                        string fullName = string.Format("{0}.{1}", namespaceName, className);
                         try
                         {
                             object[] Args = { param };
@@ -296,21 +296,21 @@ namespace SoldeVex.PriveBex.Business.Finance
                                     FieldDataType = DataType.String,
                                     DataValue = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now)
                                 });
-                                List<WhereClause> cl3 = new List<WhereClause>();
-                                cl3.Clear();
-                                cl3.Add(new WhereClause
+                                List<WhereClause> clauseFilo = new List<WhereClause>();
+                                clauseFilo.Clear();
+                                clauseFilo.Add(new WhereClause
                                 {
                                     FieldName = "DocNo",
                                     Operator = WhereClauseOperator.Equal,
                                     TargetValue = refDocNo
                                 });
-                                cl3.Add(new WhereClause
+                                clauseFilo.Add(new WhereClause
                                 {
                                     FieldName = "DocItemID",
                                     Operator = WhereClauseOperator.Equal,
                                     TargetValue = refDocItemID
                                 });
-                                this.db.UpdateData("PTRFILOPOSTING", updatedFilo, cl3);
+                                this.db.UpdateData("PTRFILOPOSTING", updatedFilo, clauseFilo);
 
                             }
 

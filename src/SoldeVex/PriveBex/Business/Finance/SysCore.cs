@@ -38,7 +38,7 @@ namespace SoldeVex.PriveBex.Business.Finance
         private List<Dictionary<string, object>> DataDetail { get; set; }
         private List<Dictionary<string, object>> AccBalanceCurrent {get;set;}
         private List<Dictionary<string, object>> AccBalance { get; set; }
-        object o = new object();
+        object processIdLock = new object();
 
         public string SaveDocHeader(string tableName, IEnumerable<Dictionary<string, object>> data, ActionSave action, bool forceAction, bool simulate, UserData user, string Token)
         {
@@ -67,12 +67,10 @@ namespace SoldeVex.PriveBex.Business.Finance
             string tempNo = "";
             string currentid = "";
             string retValue = "";
-            string newno = "";
             string processid = string.Empty;
-            string processid1 = string.Empty;
+            string processIdNew = string.Empty;
             string seq = string.Empty;
-            string seq1 = string.Empty;
-            string seq2 = string.Empty;
+            string seqNew = string.Empty;
             string doctype = string.Empty;
             if (action == ActionSave.Remove)
             {
@@ -96,13 +94,11 @@ namespace SoldeVex.PriveBex.Business.Finance
                 if (EnterpriseNumberDoc != null)
                 {
                     currentid = EnterpriseNumberDoc["CurrentID"].ToString();
-                    docfield = EnterpriseNumberDoc["FieldName"].ToString(); ;
+                    docfield = EnterpriseNumberDoc["FieldName"].ToString();
                 }
 
-                foreach (Dictionary<string, object> datarow in data)
+                foreach (Dictionary<string, object> dr in data)
                 {
-
-                    var dr = datarow;
                     
                     // Proses tambah otomatis ke tabel EnterpriseNumberDoc
                     if (!string.IsNullOrEmpty(docfield))
@@ -218,7 +214,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         processid = dr["ProcessID"].ToString();
                         if (processid!="")
                         {
-                            processid1 = processid;
+                            processIdNew = processid;
 
                             wEnterpriseNumberDoc.Clear();
                             wEnterpriseNumberDoc.Add(
@@ -231,7 +227,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             );
 
                             Dictionary<string, object> proc = db.GetData("PCMBSPROCRUNDETAIL", wEnterpriseNumberDoc).OrderByDescending(x => x["Sequence"]).FirstOrDefault();
-                            seq2 = (Convert.ToDecimal(proc["Sequence"].ToString())+1).ToString();
+                            seqNew = (Convert.ToDecimal(proc["Sequence"].ToString())+1).ToString();
                         }
                         else
                         {
@@ -253,10 +249,10 @@ namespace SoldeVex.PriveBex.Business.Finance
                                 }
                             );
 
-                            Dictionary<string, object> EnterpriseNumberDoc1 = db.GetData("PCMBSENTERPRISENUMBERDOC", wEnterpriseNumberDoc).FirstOrDefault();
-                            seq = EnterpriseNumberDoc1["CurrentID"].ToString();
+                            Dictionary<string, object> processNumberDoc = db.GetData("PCMBSENTERPRISENUMBERDOC", wEnterpriseNumberDoc).FirstOrDefault();
+                            seq = processNumberDoc["CurrentID"].ToString();
 
-                            string a = string.Empty;
+                            string errMessage = string.Empty;
                             List<Dictionary<string, object>> results = new List<Dictionary<string, object>>();
                             var sb = new StringBuilder();
 
@@ -265,20 +261,19 @@ namespace SoldeVex.PriveBex.Business.Finance
                             DbParameter[] outParameter = new DbParameter[0];
                             DbAccess SqlDbAccess = new DbAccess(sectionConfig.DatabaseType, sectionConfig.Server, sectionConfig.Database, sectionConfig.User, sectionConfig.Password);
 
-                            string part1 = string.Format("DECLARE @a VARCHAR(8) = RIGHT(('0000000' + '{0}'),8) ", (Convert.ToDecimal(seq) + 1).ToString());
-                            sb.Append(part1);
+                            sb.Append(string.Format("DECLARE @a VARCHAR(8) = RIGHT(('0000000' + '{0}'),8) ", (Convert.ToDecimal(seq) + 1).ToString()));
 
                             sb.Append(" SELECT @a AS a ");
-                            SqlDbAccess.ExecuteNonQuery(parameter, ref outParameter, true, sb.ToString(), ref a);
-                            results = (List<Dictionary<string, object>>)SqlDbAccess.ExecuteToDictionary(parameter, ref outParameter, sb.ToString(), ref a);
-                            processid1 = results.FirstOrDefault()["a"].ToString();
+                            SqlDbAccess.ExecuteNonQuery(parameter, ref outParameter, true, sb.ToString(), ref errMessage);
+                            results = (List<Dictionary<string, object>>)SqlDbAccess.ExecuteToDictionary(parameter, ref outParameter, sb.ToString(), ref errMessage);
+                            processIdNew = results.FirstOrDefault()["a"].ToString();
 
 
-                            seq2 = "1";
+                            seqNew = "1";
                         }
 
 
-                        dr["ProcessID"] = processid1;
+                        dr["ProcessID"] = processIdNew;
                         
 
                     }
@@ -330,7 +325,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 retval = retValue;
 
                 
-                this.SaveTableProcess(transType, doctype, retval, processid1, seq2, Token);
+                this.SaveTableProcess(transType, doctype, retval, processIdNew, seqNew, Token);
                 
             }
             
@@ -338,10 +333,8 @@ namespace SoldeVex.PriveBex.Business.Finance
 
             if (action == ActionSave.Edit)
             {
-                foreach (Dictionary<string, object> datarow in data)
+                foreach (Dictionary<string, object> dr in data)
                 {
-
-                    var dr = datarow;
                     if (dr.ContainsKey("ChangeBy"))
                     {
                         dr["ChangeBy"] = user.UserName;
