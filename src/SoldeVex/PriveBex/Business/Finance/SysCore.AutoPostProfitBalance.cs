@@ -280,7 +280,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             try
             {
                 //Open Transaction
-                ((DbInstance)((DatabaseBase)(db)).Database).BeginTransaction(IsolationLevel.ReadUncommitted);
+                ((DatabaseBase)db).Database.BeginTransaction(IsolationLevel.ReadUncommitted);
                 /*
                  * 1.GENERATE JOURNAL PROFIT
                  */
@@ -525,7 +525,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 }
 
 
-                ((DbInstance)((DatabaseBase)(db)).Database).CommitTransaction();
+                ((DatabaseBase)db).Database.CommitTransaction();
 
                 //Generate Jurnal
                 GenerateJurnalProfit(year, periode, company, CostCenter, BusinessUnit, currency, currencycomp, Convert.ToDecimal(Profit), Convert.ToDecimal(ProfitComp), Token);
@@ -539,13 +539,13 @@ namespace SoldeVex.PriveBex.Business.Finance
             }
             catch (Exception ec)
             {
-                ((DbInstance)((DatabaseBase)(db)).Database).RollBackTransaction();
+                ((DatabaseBase)db).Database.RollBackTransaction();
                 InsertLogClosing("E", ec.Message, company, year, periode, user.UserName);
 
             }
             finally
             {
-                ((DbInstance)((DatabaseBase)(db)).Database).CloseTransaction();
+                ((DatabaseBase)db).Database.CloseTransaction();
             }
         }
     }

@@ -16,8 +16,8 @@ namespace SoldeVex.PriveBex.Business.Finance
         public void SaveDocDetail(string transType, IEnumerable<Dictionary<string, object>> detail, UserData user, string Token, string docNo, string docType)
         {
             List<WhereClause> where = new List<WhereClause>();
-            where.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-            where.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
+            where.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+            where.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
 
             IEnumerable<Dictionary<string, object>> transaction = db.GetData("PCMBSTRANSLIST", where);
             Dictionary<string, object> detailItem = new Dictionary<string, object>();
@@ -40,12 +40,12 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     foreach (VDataCollection newItem in filteredDetailItems)
                     {
-                        detailItem = (Dictionary<string, object>)((object)(newItem.Value));
+                        detailItem = (Dictionary<string, object>)newItem.Value;
                         dataDetail.Add(detailItem);
                     }
 
                     where.Clear();
-                    where.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
+                    where.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                     IEnumerable<Dictionary<string, object>> items = db.GetData(tableItem, where);
                     int itemCount = dataDetail.Where(a => a["DocNo"].ToString() != "").Count();
                     int countItem = 0;

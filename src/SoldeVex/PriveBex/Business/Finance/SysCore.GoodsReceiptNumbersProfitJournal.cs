@@ -41,7 +41,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             List<Dictionary<string, object>> lopDict = new List<Dictionary<string, object>>();
             try
             {
-                ((DbInstance)((DatabaseBase)Database).Database).BeginTransaction(IsolationLevel.ReadCommitted);
+                ((DatabaseBase)Database).Database.BeginTransaction(IsolationLevel.ReadCommitted);
                 #region Generate DocNo
 
 
@@ -72,7 +72,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     lsb_Query1.Append(ls_Query1);
                     DbParameter[] larrArgParam = new DbParameter[] { };
-                    result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query1.ToString(), larrArgParam);
+                    result = ((DatabaseBase)Database).Database.ExecuteQuery(lsb_Query1.ToString(), larrArgParam);
 
                     lopDict.AddRange(result);
                 }
@@ -91,7 +91,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 lsb_Query2.Append(ls_Query2);
 
-                result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_Query2.ToString(), larrArgParam2);
+                result = ((DatabaseBase)Database).Database.ExecuteQuery(lsb_Query2.ToString(), larrArgParam2);
 
                 lopDict.AddRange(result);
 
@@ -150,7 +150,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                         lsb_QueryItem.Append(ls_QueryItem);
 
-                        result = ((DbInstance)((DatabaseBase)Database).Database).ExecuteQuery(lsb_QueryItem.ToString(), larrArgParamItem);
+                        result = ((DatabaseBase)Database).Database.ExecuteQuery(lsb_QueryItem.ToString(), larrArgParamItem);
 
                         lopDict.AddRange(result);
 
@@ -158,17 +158,17 @@ namespace SoldeVex.PriveBex.Business.Finance
                   }
                 #endregion Insert Pajak
 
-                ((DbInstance)((DatabaseBase)Database).Database).CommitTransaction();
+                ((DatabaseBase)Database).Database.CommitTransaction();
             }
             catch (Exception error)
             {
                 lr_success = error.Message;
-                ((DbInstance)((DatabaseBase)Database).Database).RollBackTransaction();
+                ((DatabaseBase)Database).Database.RollBackTransaction();
                 throw;
             }
             finally
             {
-                ((DbInstance)((DatabaseBase)Database).Database).CloseTransaction();
+                ((DatabaseBase)Database).Database.CloseTransaction();
             }
         }
 
@@ -198,9 +198,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 StringBuilder lsb_Query2 = new StringBuilder();
 
-                System.Configuration.ConfigurationSection appConfigs2 = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                DataConfigSection DBConfig2 = appConfigs2 as DataConfigSection;
+                DataConfigSection DBConfig2 = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                 string ls_Query2 = string.Format("Execute PFILOGENERATEINVOICENO '{0}', '{1}' ", EscapeSql(FiscalYear), EscapeSql(DocType));
                 DbParameter[] larrArgParam2 = new DbParameter[] { };
                 DbParameter[] larrOutParam2 = new DbParameter[] { };
@@ -224,7 +222,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             catch (Exception error)
             {
                 lr_success = error.Message;
-                ((DbInstance)((DatabaseBase)Database).Database).RollBackTransaction();
+                ((DatabaseBase)Database).Database.RollBackTransaction();
             }
             return lr_InvoiceNo;
         }
@@ -255,9 +253,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
                 StringBuilder lsb_Query2 = new StringBuilder();
 
-                System.Configuration.ConfigurationSection appConfigs2 = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                DataConfigSection DBConfig2 = appConfigs2 as DataConfigSection;
+                DataConfigSection DBConfig2 = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                 string ls_Query2 = string.Format("Execute PFILOGENERATEFAKTURNO '{0}', '{1}' ", EscapeSql(FiscalYear), EscapeSql(DocType));
                 DbParameter[] larrArgParam2 = new DbParameter[] { };
                 DbParameter[] larrOutParam2 = new DbParameter[] { };
@@ -281,7 +277,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             catch (Exception error)
             {
                 lr_success = error.Message;
-                ((DbInstance)((DatabaseBase)Database).Database).RollBackTransaction();
+                ((DatabaseBase)Database).Database.RollBackTransaction();
             }
             return lr_FakturNo;
         }
@@ -518,7 +514,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         #endregion DynamicColumn
 
                         itemDetilList["FlagCrud"] = "I";
-                        loDetails.Add("PTRFINANCEITEM", (object)itemDetilList);
+                        loDetails.Add("PTRFINANCEITEM", itemDetilList);
                     }
                     jurnal.Add(loDetails);
                 }
@@ -527,9 +523,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 IEnumerable<Dictionary<string, object>> ResultOpen = new List<Dictionary<string, object>>();
 
                 StringBuilder lsb_QueryOpen = new StringBuilder();
-                System.Configuration.ConfigurationSection appConfigsOpen = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                DataConfigSection DBConfigOpen = appConfigsOpen as DataConfigSection;
+                DataConfigSection DBConfigOpen = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                 string ls_QueryOpen = string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'O'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSql(CompanyID), EscapeSql(FiscalYear), EscapeSql(FiscalPeriod));
                 DbParameter[] larrArgParamOpen = new DbParameter[] { };
                 DbParameter[] larrOutParamOpen = new DbParameter[] { };
@@ -552,7 +546,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 SaveDocument("FIN", "GL"
                     , LoopHeader
-                    , (IEnumerable<Dictionary<string, object>>)jurnal
+                    , jurnal
                     , ActionSave.Create
                     , false
                     , false
@@ -571,9 +565,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 IEnumerable<Dictionary<string, object>> ResultClose = new List<Dictionary<string, object>>();
 
                 StringBuilder lsb_QueryClose = new StringBuilder();
-                System.Configuration.ConfigurationSection appConfigsClose = (System.Configuration.ConfigurationSection)ConfigurationManager.GetSection("SolreraDataAccess");
-
-                DataConfigSection DBConfigClose = appConfigsClose as DataConfigSection;
+                DataConfigSection DBConfigClose = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
                 string ls_QueryClose = string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSql(CompanyID), EscapeSql(FiscalYear), EscapeSql(FiscalPeriod));
                 DbParameter[] larrArgParamClose = new DbParameter[] { };
                 DbParameter[] larrOutParamClose = new DbParameter[] { };
@@ -594,7 +586,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             catch (Exception error)
             {
                 lr_success = error.Message;
-                ((DbInstance)((DatabaseBase)Database).Database).RollBackTransaction();
+                ((DatabaseBase)Database).Database.RollBackTransaction();
                 Database.GetDataDictionaryByQuery(string.Format("  UPDATE PTRACCCONTROL  SET [Status] = 'C'  WHERE CompanyID = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}' ", EscapeSql(CompanyID), EscapeSql(FiscalYear), EscapeSql(FiscalPeriod)), ref lr_err);
                 throw;
             }

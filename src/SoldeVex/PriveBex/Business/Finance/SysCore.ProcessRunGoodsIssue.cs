@@ -69,7 +69,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             catch (Exception ex)
             {
                 msgErr = ex.Message;
-                ((DbInstance)((DatabaseBase)_database).Database).RollBackTransaction();
+                ((DatabaseBase)_database).Database.RollBackTransaction();
             }
         }
 
@@ -82,7 +82,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             List<Dictionary<string, object>> resultRows = new List<Dictionary<string, object>>();
             try
             {
-                ((DbInstance)((DatabaseBase)_database).Database).BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+                ((DatabaseBase)_database).Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
                 string nol = "";
                 string newSeq = "";
                 string currSeq = "";
@@ -119,7 +119,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     myQueryNew.Append(updQEnum);
 
-                    result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
+                    result = ((DatabaseBase)_database).Database.ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
                     resultRows.AddRange(result);
                 }
 
@@ -159,7 +159,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                      "@ProcessID " +
                                      ")";
                 myQuery.Append(queryinGICU);
-                result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
+                result = ((DatabaseBase)_database).Database.ExecuteQuery(myQuery.ToString(), dbParamsQuery);
                 resultRows.AddRange(result);
 
                 clauses.Clear();
@@ -226,21 +226,21 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                   ",@DKFlag ,@AccountGroup ,@GLAccountID ,'IDR' ,'' ,'' ,'' ,'' ,@CreateBy ,@CreateDate ,@ChangeBy ,@ChangeDate " +
                                                   ", @AmountDebet, @AmountCredit, @AmountDebet, @AmountCredit ,'IDR' ,'0' )";
                         myQueryAR.Append(queryItemProduct);
-                        result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
+                        result = ((DatabaseBase)_database).Database.ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
                         resultRows.AddRange(result);
                     }
                 }
-                ((DbInstance)((DatabaseBase)_database).Database).CommitTransaction();
+                ((DatabaseBase)_database).Database.CommitTransaction();
             }
             catch (Exception ex)
             {
                 msgErr = ex.Message;
-                ((DbInstance)((DatabaseBase)_database).Database).RollBackTransaction();
+                ((DatabaseBase)_database).Database.RollBackTransaction();
                 throw;
             }
             finally
             {
-                ((DbInstance)((DatabaseBase)_database).Database).CloseTransaction();
+                ((DatabaseBase)_database).Database.CloseTransaction();
             }
         }
 
@@ -253,7 +253,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             List<Dictionary<string, object>> resultRows = new List<Dictionary<string, object>>();
             try
             {
-                ((DbInstance)((DatabaseBase)_database).Database).BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+                ((DatabaseBase)_database).Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
                 string nol = "";
                 string newSeq = "";
                 string currSeq = "";
@@ -290,7 +290,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     myQueryNew.Append(updQEnum);
 
-                    result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
+                    result = ((DatabaseBase)_database).Database.ExecuteQuery(myQueryNew.ToString(), dbParamsQueryEnum);
                     resultRows.AddRange(result);
                 }
 
@@ -330,7 +330,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                      "@ProcessID " +
                                      ")";
                 myQuery.Append(queryinGICU);
-                result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQuery.ToString(), dbParamsQuery);
+                result = ((DatabaseBase)_database).Database.ExecuteQuery(myQuery.ToString(), dbParamsQuery);
                 resultRows.AddRange(result);
 
                 clauses.Clear();
@@ -397,21 +397,21 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                   ",@DKFlag ,@AccountGroup ,@GLAccountID ,'IDR' ,'' ,'' ,'' ,'' ,@CreateBy ,@CreateDate ,@ChangeBy ,@ChangeDate " +
                                                   ", @AmountDebet, @AmountCredit, @AmountDebet, @AmountCredit ,'IDR' ,'0' )";
                         myQueryAR.Append(queryItemProduct);
-                        result = ((DbInstance)((DatabaseBase)_database).Database).ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
+                        result = ((DatabaseBase)_database).Database.ExecuteQuery(myQueryAR.ToString(), dbParamsQueryAR);
                         resultRows.AddRange(result);
                     }
                 }
-                ((DbInstance)((DatabaseBase)_database).Database).CommitTransaction();
+                ((DatabaseBase)_database).Database.CommitTransaction();
             }
             catch (Exception ex)
             {
                 msgErr = ex.Message;
-                ((DbInstance)((DatabaseBase)_database).Database).RollBackTransaction();
+                ((DatabaseBase)_database).Database.RollBackTransaction();
                 throw;
             }
             finally
             {
-                ((DbInstance)((DatabaseBase)_database).Database).CloseTransaction();
+                ((DatabaseBase)_database).Database.CloseTransaction();
             }
         }
     }

@@ -40,7 +40,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             #region Get Table Doc
             #region Get Src
             List<WhereClause> clDocType = new List<WhereClause>();
-            clDocType.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
+            clDocType.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
             Dictionary<String, Object> DocType = db.GetData("PCMBSTRANSHEADER", clDocType).FirstOrDefault();
             if (DocType != null)
             {
@@ -49,7 +49,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             #endregion
             #region Get Ref
             List<WhereClause> clDocTypeRef = new List<WhereClause>();
-            clDocTypeRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
+            clDocTypeRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
             Dictionary<String, Object> DocTypeRef = db.GetData("PCMBSTRANSHEADER", clDocTypeRef).FirstOrDefault();
             if (DocTypeRef != null)
             {
@@ -61,8 +61,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             #region Get Table Item
             #region Get Src
             List<WhereClause> clItemType = new List<WhereClause>();
-            clItemType.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-            clItemType.Add(new WhereClause { FieldName = "Sequence", Operator = WhereClauseOperator.Equal, TargetValue = (object)"1" });
+            clItemType.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+            clItemType.Add(new WhereClause { FieldName = "Sequence", Operator = WhereClauseOperator.Equal, TargetValue = "1" });
             Dictionary<String, Object> ItemType = db.GetData("PCMBSTRANSLIST", clItemType).FirstOrDefault();
             if (ItemType != null)
             {
@@ -71,14 +71,14 @@ namespace SoldeVex.PriveBex.Business.Finance
             #endregion
             #region Get Ref
             List<WhereClause> clItemTypeRef = new List<WhereClause>();
-            clItemTypeRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
+            clItemTypeRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
             var TransListRef = db.GetData("PCMBSTRANSLIST", clItemTypeRef);
             foreach (var item in TransListRef)
             {
                 clItemTypeRef.Clear();
-                clItemTypeRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
-                clItemTypeRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
-                clItemTypeRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)item["TableName"].ToString() });
+                clItemTypeRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
+                clItemTypeRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                clItemTypeRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = item["TableName"].ToString() });
                 Dictionary<String, Object> DataListRefRef = db.GetData("PCMBSDOCREFITEM", clItemTypeRef).FirstOrDefault();
                 if (DataListRefRef != null)
                 {
@@ -92,8 +92,8 @@ namespace SoldeVex.PriveBex.Business.Finance
             {
 
                 List<WhereClause> clDocRefHeader = new List<WhereClause>();
-                clDocRefHeader.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                clDocRefHeader.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
+                clDocRefHeader.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                clDocRefHeader.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
                 dtRefHeader = db.GetData(tableDocTypeRef, clDocRefHeader).FirstOrDefault();
             }
             if (!string.IsNullOrWhiteSpace(tableItemTypeRef))
@@ -101,19 +101,19 @@ namespace SoldeVex.PriveBex.Business.Finance
                 if (transType == Constanta.FIN && transTypeRef == Constanta.FIN)
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                    clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Greater, TargetValue = (object)"2" });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                    clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Greater, TargetValue = "2" });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                 }
                 // Proses penarikan data dari Sales Order ke Final Stock Movement
                 else if (transType == Constanta.FIN && transTypeRef == Constanta.SLS)
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
 
                     List<WhereClause> clItems = new List<WhereClause>();
-                    clItems.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
+                    clItems.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
 
                     var dataItems = db.GetData("PTRSALESITEMS", clItems).ToList();
                     if (dataItems != null && dataItems.Count > 0)
@@ -126,11 +126,11 @@ namespace SoldeVex.PriveBex.Business.Finance
                 else if (transType == Constanta.FIN && transTypeRef == Constanta.PUR)
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
 
                     List<WhereClause> clItems = new List<WhereClause>();
-                    clItems.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
+                    clItems.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
 
                     var dataItems = db.GetData("PTRPURCHITEM", clItems).ToList();
                     if (dataItems != null && dataItems.Count > 0)
@@ -142,16 +142,16 @@ namespace SoldeVex.PriveBex.Business.Finance
                 else if (docType == Constanta.GICU && docTypeRef == Constanta.SORD)
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                    clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Equal, TargetValue = (object)"1" });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                    clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Equal, TargetValue = "1" });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                 }
                 else if (docType == Constanta.GINT && docTypeRef == Constanta.SORD)
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                    clDoc.Add(new WhereClause { FieldName = "Warehouse", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0001" });
-                    clDoc.Add(new WhereClause { FieldName = "QtyPurchase", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0" });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                    clDoc.Add(new WhereClause { FieldName = "Warehouse", Operator = WhereClauseOperator.Equal, TargetValue = "0001" });
+                    clDoc.Add(new WhereClause { FieldName = "QtyPurchase", Operator = WhereClauseOperator.Equal, TargetValue = "0" });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                 }
 
@@ -161,9 +161,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                     if (tableItemTypeRef == "PTRALLOCATION")
                     {
                         List<WhereClause> clDoc = new List<WhereClause>();
-                        clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                        clDoc.Add(new WhereClause { FieldName = "IsProductionPurchase", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0002" });
-                        clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0" });
+                        clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                        clDoc.Add(new WhereClause { FieldName = "IsProductionPurchase", Operator = WhereClauseOperator.Equal, TargetValue = "0002" });
+                        clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Equal, TargetValue = "0" });
                         dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                     }
                     #endregion
@@ -171,9 +171,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                     else if (tableItemTypeRef == "CMDSRV0004")
                     {
                         List<WhereClause> clDoc = new List<WhereClause>();
-                        clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                        clDoc.Add(new WhereClause { FieldName = "Warehouse", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0001" });
-                        clDoc.Add(new WhereClause { FieldName = "QtyPurchase", Operator = WhereClauseOperator.Greater, TargetValue = (object)"0" });
+                        clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                        clDoc.Add(new WhereClause { FieldName = "Warehouse", Operator = WhereClauseOperator.Equal, TargetValue = "0001" });
+                        clDoc.Add(new WhereClause { FieldName = "QtyPurchase", Operator = WhereClauseOperator.Greater, TargetValue = "0" });
                         dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                     }
                     #endregion
@@ -181,15 +181,15 @@ namespace SoldeVex.PriveBex.Business.Finance
                 else if (docType == Constanta.PROD && docTypeRef == Constanta.SORD)
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
-                    clDoc.Add(new WhereClause { FieldName = "IsProductionPurchase", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0001" });
-                    clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Equal, TargetValue = (object)"0" });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                    clDoc.Add(new WhereClause { FieldName = "IsProductionPurchase", Operator = WhereClauseOperator.Equal, TargetValue = "0001" });
+                    clDoc.Add(new WhereClause { FieldName = "ItemStatus", Operator = WhereClauseOperator.Equal, TargetValue = "0" });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                 }
                 else
                 {
                     List<WhereClause> clDoc = new List<WhereClause>();
-                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = (object)docNo });
+                    clDoc.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                     dt = db.GetData(tableItemTypeRef, clDoc).ToList();
                 }
             }
@@ -198,11 +198,11 @@ namespace SoldeVex.PriveBex.Business.Finance
             if (docType == Constanta.PROD && docTypeRef == Constanta.SORD)
             {
                 List<WhereClause> clDocRef = new List<WhereClause>();
-                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
-                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableDocType });
+                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
+                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableDocType });
                 var DataListRef = db.GetData("PCMBSDOCREFITEM", clDocRef);
                 foreach (var item in DataListRef)
                 {
@@ -226,12 +226,12 @@ namespace SoldeVex.PriveBex.Business.Finance
             else if (transType == Constanta.FIN && transTypeRef == Constanta.FIN)
             {
                 List<WhereClause> clDocRef = new List<WhereClause>();
-                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
-                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableDocType });
-                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableDocTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
+                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableDocType });
+                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableDocTypeRef });
                 var DataListRef = db.GetData("PCMBSDOCREFITEM", clDocRef);
                 foreach (var item in DataListRef)
                 {
@@ -252,12 +252,12 @@ namespace SoldeVex.PriveBex.Business.Finance
             else
             {
                 List<WhereClause> clDocRef = new List<WhereClause>();
-                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
-                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableDocType });
-                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableDocTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
+                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableDocType });
+                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableDocTypeRef });
                 var DataListRef = db.GetData("PCMBSDOCREFITEM", clDocRef);
                 foreach (var item in DataListRef)
                 {
@@ -280,12 +280,12 @@ namespace SoldeVex.PriveBex.Business.Finance
             if (transType == Constanta.FIN)
             {
                 List<WhereClause> clDocRef = new List<WhereClause>();
-                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
-                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableItemType });
-                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableItemTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
+                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableItemType });
+                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableItemTypeRef });
                 var DataListRef = db.GetData("PCMBSDOCREFITEM", clDocRef);
                 foreach (var item in dt)
                 {
@@ -323,8 +323,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                         else if (itemStatus == "1")
                         {
                             List<WhereClause> wCl = new List<WhereClause>();
-                            wCl.Add(new WhereClause { FieldName = "RefDocID", Operator = WhereClauseOperator.Equal, TargetValue = (object)refDocId });
-                            wCl.Add(new WhereClause { FieldName = "DocItemRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docItemRef });
+                            wCl.Add(new WhereClause { FieldName = "RefDocID", Operator = WhereClauseOperator.Equal, TargetValue = refDocId });
+                            wCl.Add(new WhereClause { FieldName = "DocItemRef", Operator = WhereClauseOperator.Equal, TargetValue = docItemRef });
                             var data = db.GetData(tableItemTypeRef, wCl);
                             if (data != null)
                             {
@@ -495,12 +495,12 @@ namespace SoldeVex.PriveBex.Business.Finance
             else
             {
                 List<WhereClause> clDocRef = new List<WhereClause>();
-                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = (object)transType });
-                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = (object)docType });
-                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)transTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)docTypeRef });
-                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableItemType });
-                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = (object)tableItemTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
+                clDocRef.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
+                clDocRef.Add(new WhereClause { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                clDocRef.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableItemType });
+                clDocRef.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableItemTypeRef });
                 var DataListRef = db.GetData("PCMBSDOCREFITEM", clDocRef);
 
                 foreach (var item in dt)

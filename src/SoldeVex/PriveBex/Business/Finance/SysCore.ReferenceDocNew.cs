@@ -165,7 +165,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     {
                         taxType = result.FirstOrDefault()["TaxType"].ToString();
                     }
-                    amtSalesSrc = (decimal)result.Sum(item => Convert.ToDecimal(item["NetAmount"].ToString()));
+                    amtSalesSrc = result.Sum(item => Convert.ToDecimal(item["NetAmount"].ToString()));
                 }
                 else if(transType == "FIN" && transTypeRef == "PUR")
                 {
@@ -189,7 +189,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     {
                         taxType = result.FirstOrDefault()["TaxType"].ToString();
                     }
-                    amtSalesSrc = (decimal)result.Sum(item => Convert.ToDecimal(item["NetAmount"].ToString()));
+                    amtSalesSrc = result.Sum(item => Convert.ToDecimal(item["NetAmount"].ToString()));
                 }
                 else if(docType == "GICU" && docTypeRef == "SORD") {
                     whereTable.Clear();

@@ -25,7 +25,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             (this.db as  DatabaseBase).EnableTransaction = true;
             try
             {
-                ((DbInstance)(this.db as DatabaseBase).Database).BeginTransaction(System.Data.IsolationLevel.ReadUncommitted);
+                (this.db as DatabaseBase).Database.BeginTransaction(System.Data.IsolationLevel.ReadUncommitted);
 
                 List<WhereClause> wc = new List<WhereClause>();
                 wc.Add(new WhereClause
@@ -223,11 +223,11 @@ namespace SoldeVex.PriveBex.Business.Finance
                                 }
                                 if (amountDocDebet > new decimal(0))
                                 {
-                                    amountDocAvail = Convert.ToDecimal(amountDocDebet);
+                                    amountDocAvail = amountDocDebet;
                                 }
                                 else if (amountDocCredit > new decimal(0))
                                 {
-                                    amountDocAvail = Convert.ToDecimal(amountDocCredit);
+                                    amountDocAvail = amountDocCredit;
                                 }
 
                                 string docItemStatus = "0";
@@ -611,9 +611,9 @@ namespace SoldeVex.PriveBex.Business.Finance
                     #endregion
                     
                     if (simulate)
-                        ((DbInstance)(this.db as DatabaseBase).Database).RollBackTransaction();
+                        (this.db as DatabaseBase).Database.RollBackTransaction();
                     else
-                        ((DbInstance)(this.db as DatabaseBase).Database).CommitTransaction();
+                        (this.db as DatabaseBase).Database.CommitTransaction();
                     
                 }
             }
@@ -624,11 +624,11 @@ namespace SoldeVex.PriveBex.Business.Finance
                     warningerror = ex.Message;
                 }
                 errorMessage = GetMessage.GetMessageWithParam("000005", "EN", warningerror);
-                ((DbInstance)(this.db as DatabaseBase).Database).RollBackTransaction();
+                (this.db as DatabaseBase).Database.RollBackTransaction();
             }
             finally
             {
-                ((DbInstance)(this.db as DatabaseBase).Database).CloseTransaction();
+                (this.db as DatabaseBase).Database.CloseTransaction();
             }
         }
     }
