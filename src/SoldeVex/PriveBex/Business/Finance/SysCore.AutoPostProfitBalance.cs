@@ -201,21 +201,6 @@ namespace SoldeVex.PriveBex.Business.Finance
         }
 
         public string ProcessTime(DateTime dt) {
-            string tday = dt.Day.ToString();
-            string tmonth = dt.Month.ToString();
-            string tyear = dt.Year.ToString();
-            string thour = dt.Hour.ToString();
-            string tmin = dt.Minute.ToString();
-            string tsec = dt.Second.ToString();
-
-            if (tday.Length == 1) { tday = "0" + tday; }
-            if (tmonth.Length == 1) { tmonth = "0" + tmonth; }
-            if (thour.Length == 1) { thour = "0" + thour; }
-            if (tmin.Length == 1) { tmin = "0" + tmin; }
-            if (tsec.Length == 1) { tsec = "0" + tsec; }
-
-            
-
             return dt.ToString("HH:mm:ss");
         }
         public List<Dictionary<string, object>> GetDocPark(string company)
@@ -395,34 +380,22 @@ namespace SoldeVex.PriveBex.Business.Finance
                         if (item2["GlAccount"].ToString() == COALABABERJALAN && periode != "12")
                         {
                             //Laba Berjalan = Profit
-                            decimal x1 = Convert.ToDecimal(Profit);
-                            decimal x2 = Convert.ToDecimal(ProfitComp);
-
-                            Profitltd = Convert.ToString(x1);
-                            ProfitltdComp = Convert.ToString(x2);
+                            Profitltd = Convert.ToString(Convert.ToDecimal(Profit));
+                            ProfitltdComp = Convert.ToString(Convert.ToDecimal(ProfitComp));
 
                         }
                         else if (item2["GlAccount"].ToString() == COAENDYEARLABADITAHAN && periode == "01")
                         {
                             //Laba/Rugi Ditahan = LastAccBalance Laba Rugi Ditahan
-                            decimal x3 = Convert.ToDecimal(AmountLabaDitahanBalanceLast);
-                            decimal x4 = Convert.ToDecimal(AmountLabaDitahanBalanceLastComp);
-
-                            Profitltd = Convert.ToString(x3);
-                            ProfitltdComp = Convert.ToString(x4);
+                            Profitltd = Convert.ToString(Convert.ToDecimal(AmountLabaDitahanBalanceLast));
+                            ProfitltdComp = Convert.ToString(Convert.ToDecimal(AmountLabaDitahanBalanceLastComp));
 
                         }
                         else {
 
                             //normal
-                            decimal x5 = 0;
-                            decimal x6 = 0;
-
-                            x5 = Convert.ToDecimal(Profit);
-                            x6 = Convert.ToDecimal(ProfitComp);
-
-                            Profitltd = Convert.ToString(x5);
-                            ProfitltdComp = Convert.ToString(x6);
+                            Profitltd = Convert.ToString(Convert.ToDecimal(Profit));
+                            ProfitltdComp = Convert.ToString(Convert.ToDecimal(ProfitComp));
                         }
 
 

@@ -33,8 +33,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             lr_err = string.Empty;
             lr_success = string.Empty;
 
-            StringBuilder lsb_Query = new StringBuilder();
-
             IDatabase Database = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
 
@@ -188,8 +186,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             lr_success = string.Empty;
             var lr_InvoiceNo = string.Empty;
 
-            StringBuilder lsb_Query = new StringBuilder();
-
             IDatabase Database = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
 
@@ -243,8 +239,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             lr_success = string.Empty;
             string lr_FakturNo = string.Empty;
 
-            StringBuilder lsb_Query = new StringBuilder();
-
             IDatabase Database = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
 
@@ -290,8 +284,6 @@ namespace SoldeVex.PriveBex.Business.Finance
             lr_err = string.Empty;
             lr_success = string.Empty;
             string lr_DocNo = string.Empty;
-
-            StringBuilder lsb_Query = new StringBuilder();
 
             IDatabase Database = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();

@@ -62,8 +62,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
             }
             SolreraDataTable dtDetailItem = new SolreraDataTable(db, "PTRFILOPOSTING");
-            List<TableStructure> field = dtDetailItem.FieldStructure = db.GetTableStructure("PTRFILOPOSTING").ToList();
-            List<TableKey> key = db.GetTableKey("PTRFILOPOSTING").ToList();
+            dtDetailItem.FieldStructure = db.GetTableStructure("PTRFILOPOSTING").ToList();
             if (postData.Count() > 0)
             {
                 dtDetailItem.DeleteDataRows = postData.ToList();
@@ -109,15 +108,12 @@ namespace SoldeVex.PriveBex.Business.Finance
                 {
                     string GLEliminate = "";
                     string GLEliminateEquity = "";
-                    IEnumerable<Dictionary<string, object>> dtTempData = new List<Dictionary<string, object>>();
-                    StringBuilder sbSQLTemp = new StringBuilder();
                     try
                     {
                         (db as DatabaseBase).Database.BeginTransaction(IsolationLevel.ReadUncommitted);
                         string sqlTemp = "EXECUTE DELETEDATAUTOJURNALPROFIT '{0}', '{1}', '{2}', '{3}', '{4}' ";
                         sqlTemp = string.Format(sqlTemp, EscapeSql(year), EscapeSql(periode), EscapeSql(company), GLEliminate, GLEliminateEquity);
-                        sbSQLTemp.Append(sqlTemp);
-                        dtTempData = db.GetDataDictionaryByQuery(sbSQLTemp.ToString(), ref retMsg);
+                        db.GetDataDictionaryByQuery(sqlTemp, ref retMsg);
                         retMsg = string.Empty;
 
                         List<WhereClause> whereGetGLProfit = new List<WhereClause>();
@@ -130,9 +126,9 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                         string sqlBalanceCurrent = " SELECT (FiscalYear+FiscalPeriod) AS FiscalPeriodYear, FiscalPeriod,FiscalYear ,CompanyID ,BusinessUnit,GLAccountID AS GlAccount, Currency,  CompanyCurrency,SUM(AmountDebet) AS AmountDebet ,SUM(AmountCredit) AS AmountCredit ,  SUM(AmountDebetCompCurr) AS AmountDebetCompCurr , SUM(AmountCreditCompCurr) AS AmountCreditCompCurr  , BusinessUnit, CostCenter, SLID, SLType  FROM  PTRFILOPOSTING WITH(NOLOCK)  WHERE FiscalPeriod = '{0}' AND FiscalYear = '{1}' AND CompanyID = '{2}' AND GLAccountID <> '{3}'  GROUP BY FiscalPeriod,FiscalYear,CompanyID,BusinessUnit, GLAccountID,Currency,CompanyCurrency  , BusinessUnit, CostCenter, SLID, SLType ";
                         sqlBalanceCurrent = string.Format(sqlBalanceCurrent, EscapeSql(periode), EscapeSql(year), EscapeSql(company), EscapeSql(GlProfit));
-                        List<Dictionary<string, object>> dtTrxBalanceCurrent = db.GetDataDictionaryByQuery(sqlBalanceCurrent.ToString(), ref retMsg).ToList();
+                        List<Dictionary<string, object>> dtTrxBalanceCurrent = db.GetDataDictionaryByQuery(sqlBalanceCurrent, ref retMsg).ToList();
                         string sqlComplistClosing = string.Format(" EXEC PFILOGETACCCOMPCLOSING '{0}', '{1}','{2}' ", EscapeSql(company), EscapeSql(year), EscapeSql(periode));
-                        List<Dictionary<string, object>> dtTrxComplistClosing = db.GetDataDictionaryByQuery(sqlComplistClosing.ToString(), ref retMsg).ToList();
+                        List<Dictionary<string, object>> dtTrxComplistClosing = db.GetDataDictionaryByQuery(sqlComplistClosing, ref retMsg).ToList();
                         whereGetGLProfit.Clear();
                         List<Dictionary<string, object>> GLAccount = db.GetData("PCMFILOCOAGL", whereGetGLProfit).ToList();
                         int period = Convert.ToInt32(periode);

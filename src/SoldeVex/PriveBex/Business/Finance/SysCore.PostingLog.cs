@@ -41,7 +41,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 dataRows.Add(values);
                 //save the log
                 SolreraDataTable logData = new SolreraDataTable(this.db, logTableName);
-                List<TableStructure> tableStructure = logData.FieldStructure = db.GetTableStructure(logTableName).ToList();
+                logData.FieldStructure = db.GetTableStructure(logTableName).ToList();
                 if (logData.DeleteDataRows != null) { logData.DeleteDataRows.Clear(); }
                 if (logData.UpdateDataRows != null) { logData.UpdateDataRows.Clear(); }
                 if (logData.NewDataRows != null) { logData.NewDataRows.Clear(); }
@@ -75,7 +75,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 dataRows.Add(values);
                 //save the log
                 SolreraDataTable logData = new SolreraDataTable(this.db, logTableName);
-                List<TableStructure> tableStructure = logData.FieldStructure = db.GetTableStructure(logTableName).ToList();
+                logData.FieldStructure = db.GetTableStructure(logTableName).ToList();
                 if (logData.DeleteDataRows != null) { logData.DeleteDataRows.Clear(); }
                 if (logData.UpdateDataRows != null) { logData.UpdateDataRows.Clear(); }
                 if (logData.NewDataRows != null) { logData.NewDataRows.Clear(); }

@@ -38,8 +38,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 string status = string.Empty;
 
                 SolreraDataTable dtRunDetail = new SolreraDataTable(_database, "PCMBSPROCRUNDETAIL");
-                var RunStructureDetail = dtRunDetail.FieldStructure = _database.GetTableStructure("PCMBSPROCRUNDETAIL").ToList();
-                var RunDetailKey = _database.GetTableKey("PCMBSPROCRUNDETAIL").ToList();
+                dtRunDetail.FieldStructure = _database.GetTableStructure("PCMBSPROCRUNDETAIL").ToList();
 
                 var dataNew = new List<Dictionary<string, object>>();
                 var dataDic = new Dictionary<string, object>();

@@ -349,9 +349,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                     var dtDefValHeader = db.GetData("PCMBSDOCREFITEM", whereTable); 
                     foreach (var item in dtDefValHeader)
                     {
-                        var k1 = item;
-                        string kField = k1["ItemField"].ToString();
-                        string kFieldRef = k1["ItemFieldRef"].ToString();
+                        string kField = item["ItemField"].ToString();
+                        string kFieldRef = item["ItemFieldRef"].ToString();
 
                         if (kField == "MaterialID")
                         {
@@ -409,9 +408,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                 var dtDefValHeader = db.GetData("PCMBSDOCREFITEM", whereTable);
                 foreach (var item in dtDefValHeader)
                 {
-                    var k1 = item;
-                    string kField = k1["ItemField"].ToString();
-                    string kFieldRef = k1["ItemFieldRef"].ToString();
+                    string kField = item["ItemField"].ToString();
+                    string kFieldRef = item["ItemFieldRef"].ToString();
 
                     if (refHeader.ContainsKey(kFieldRef))
                     {
@@ -462,15 +460,13 @@ namespace SoldeVex.PriveBex.Business.Finance
                 });
                 var dtDefValItem = db.GetData("PCMBSDOCREFITEM", whereTable);
 
-                foreach (var itemSO in dtSO)
+                foreach (var drSO in dtSO)
                 {
-                    var drSO = itemSO;
                     Dictionary<string, object> newItem = new Dictionary<string, object>();
                     foreach (var itemDef in dtDefValItem)
                     {
-                        var k = itemDef;
-                        string kField = k["ItemField"].ToString();
-                        string kFieldRef = k["ItemFieldRef"].ToString();
+                        string kField = itemDef["ItemField"].ToString();
+                        string kFieldRef = itemDef["ItemFieldRef"].ToString();
                         if (drSO.ContainsKey(kFieldRef))
                         {
                             newItem.Add(kField, drSO[kFieldRef].ToString());
@@ -695,28 +691,26 @@ namespace SoldeVex.PriveBex.Business.Finance
                 });
                 var dtDefValItem = db.GetData("PCMBSDOCREFITEM", whereTable);
 
-                foreach (var itemSO in dtSO)
+                foreach (var drSO in dtSO)
                 {
-                    var drSO = itemSO;
-                    bool containsKey = itemSO.Any(item => item.Key == "ProductionQuantity");
+                    bool containsKey = drSO.Any(item => item.Key == "ProductionQuantity");
                     if (containsKey)
                     {
-                        if (itemSO["ProductionQuantity"].ToString() != "")
+                        if (drSO["ProductionQuantity"].ToString() != "")
                         {
-                            TargetQty = Convert.ToInt32(itemSO["ProductionQuantity"]);
+                            TargetQty = Convert.ToInt32(drSO["ProductionQuantity"]);
                         }
                     }
-                    if (itemSO["Quantity"].ToString() != "")
+                    if (drSO["Quantity"].ToString() != "")
                     {
-                        actQty = Convert.ToInt32(itemSO["Quantity"]);
+                        actQty = Convert.ToInt32(drSO["Quantity"]);
                     }
 
                     Dictionary<string, object> newItem = new Dictionary<string, object>();
                     foreach (var itemDef in dtDefValItem)
                     {
-                        var k = itemDef;
-                        string kField = k["ItemField"].ToString();
-                        string kFieldRef = k["ItemFieldRef"].ToString();
+                        string kField = itemDef["ItemField"].ToString();
+                        string kFieldRef = itemDef["ItemFieldRef"].ToString();
                         if (drSO.ContainsKey(kFieldRef))
                         {
                             newItem.Add(kField, drSO[kFieldRef].ToString());
@@ -736,15 +730,13 @@ namespace SoldeVex.PriveBex.Business.Finance
                 qtyClose = TargetQty - actQty;
                 if (qtyClose > 0)
                 {
-                    foreach (var itemSO in dtSO)
+                    foreach (var drSO in dtSO)
                     {
-                        var drSO = itemSO;
                         Dictionary<string, object> newItem = new Dictionary<string, object>();
                         foreach (var itemDef in dtDefValItem)
                         {
-                            var k = itemDef;
-                            string kField = k["ItemField"].ToString();
-                            string kFieldRef = k["ItemFieldRef"].ToString();
+                            string kField = itemDef["ItemField"].ToString();
+                            string kFieldRef = itemDef["ItemFieldRef"].ToString();
                             if (kField == "Quantity")
                             {
                                 newItem.Add(kField, qtyClose.ToString());
@@ -812,13 +804,12 @@ namespace SoldeVex.PriveBex.Business.Finance
                 });
                 var dtDefValItem = db.GetData("PCMBSDOCREFITEM", whereTable);
 
-                foreach (var itemSO in dtSO)
+                foreach (var drSO in dtSO)
                 {
-                    var drSO = itemSO;   
                     
-                    if (itemSO["MaterialID"].ToString() != "")
+                    if (drSO["MaterialID"].ToString() != "")
                     {
-                        materialID = itemSO["MaterialID"].ToString();
+                        materialID = drSO["MaterialID"].ToString();
 
                         whereTable.Clear();
                         whereTable.Add(new WhereClause()
@@ -855,9 +846,8 @@ namespace SoldeVex.PriveBex.Business.Finance
                     Dictionary<string, object> newItem = new Dictionary<string, object>();
                     foreach (var itemDef in dtDefValItem)
                     {
-                        var k = itemDef;
-                        string kField = k["ItemField"].ToString();
-                        string kFieldRef = k["ItemFieldRef"].ToString();
+                        string kField = itemDef["ItemField"].ToString();
+                        string kFieldRef = itemDef["ItemFieldRef"].ToString();
                         if (kField == "Quantity")
                         {
                             newItem.Add(kField, qtyBalance.ToString());
@@ -915,15 +905,13 @@ namespace SoldeVex.PriveBex.Business.Finance
                 });
                 var dtDefValItem = db.GetData("PCMBSDOCREFITEM", whereTable);
 
-                foreach (var itemSO in dtSO)
+                foreach (var drSO in dtSO)
                 {
-                    var drSO = itemSO;
                     Dictionary<string, object> newItem = new Dictionary<string, object>();
                     foreach (var itemDef in dtDefValItem)
                     {
-                        var k = itemDef;
-                        string kField = k["ItemField"].ToString();
-                        string kFieldRef = k["ItemFieldRef"].ToString();
+                        string kField = itemDef["ItemField"].ToString();
+                        string kFieldRef = itemDef["ItemFieldRef"].ToString();
                         if (kField == "QualityInspectionResult")
                         {
                             if (docType == "RCSP" && docTypeRef == "PO")

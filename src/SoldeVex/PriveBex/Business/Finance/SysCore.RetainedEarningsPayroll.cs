@@ -623,7 +623,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 resultModel.Add(resultDoc);
 
                 //Membuat field structure untuk nantinya di save di database
-                List<TableStructure> tableStructure = table.FieldStructure = db.GetTableStructure(tableNameHeader).ToList();
+                table.FieldStructure = db.GetTableStructure(tableNameHeader).ToList();
 
                 //Inisialisasi data
                 if (table.DeleteDataRows != null)
