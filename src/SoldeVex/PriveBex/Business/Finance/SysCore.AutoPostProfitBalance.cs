@@ -281,17 +281,17 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 //SELECT COA Laba Berjalan 
                 string query1 = string.Format(@" SELECT genparam.Value1, genparam.Value2, coa.AccountType, coa.AccountSubTyp, coa.AccountClass  FROM dbo.PCMEPGENPARAM AS genparam LEFT JOIN dbo.PCMFILOCOAGL AS coa ON coa.GlAccount = genparam.Value1  WHERE Parameter IN ( 'AUTOJURNALLABABERJALAN' ) ");
-                List<Dictionary<string, object>> cParam1 = db.GetDataDictionaryByQuery(query1.ToString(),ref x).ToList();
+                List<Dictionary<string, object>> cParam1 = db.GetDataDictionaryByQuery(query1,ref x).ToList();
                 string COALABABERJALAN = cParam1.FirstOrDefault()["Value1"].ToString();
 
                 //SELECT COA Laba | Rugi 
                 string query2 = string.Format(@" SELECT genparam.Value1, genparam.Value2, coa.AccountType, coa.AccountSubTyp, coa.AccountClass  FROM dbo.PCMEPGENPARAM AS genparam LEFT JOIN dbo.PCMFILOCOAGL AS coa ON coa.GlAccount = genparam.Value1  WHERE Parameter IN ( 'AUTOJURNALPROFIT' ) ");
-                List<Dictionary<string, object>> cParam2 = db.GetDataDictionaryByQuery(query2.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cParam2 = db.GetDataDictionaryByQuery(query2, ref x).ToList();
                 string COAPROFITLOSS = cParam2.FirstOrDefault()["Value1"].ToString();
 
                 //SELECT COA Laba | Rugi Ditahan 
                 string query3 = string.Format(@" SELECT genparam.Value1, genparam.Value2, coa.AccountType, coa.AccountSubTyp, coa.AccountClass  FROM dbo.PCMEPGENPARAM AS genparam LEFT JOIN dbo.PCMFILOCOAGL AS coa ON coa.GlAccount = genparam.Value1  WHERE Parameter IN ( 'AUTOJURNALENDYEARLABADITAHAN' ) ");
-                List<Dictionary<string, object>> cParam3 = db.GetDataDictionaryByQuery(query3.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cParam3 = db.GetDataDictionaryByQuery(query3, ref x).ToList();
                 string COAENDYEARLABADITAHAN = cParam3.FirstOrDefault()["Value1"].ToString();
                 string whcoa = string.Empty;
 
@@ -305,24 +305,24 @@ namespace SoldeVex.PriveBex.Business.Finance
                     whcoa = string.Format("SELECT * FROM dbo.PCMFILOACCCOMPANY WHERE GlAccount IN ( '{0}', '{1}', '{2}' )", EscapeSql(COAPROFIT), EscapeSql(COAPROFITLOSS), EscapeSql(COALABABERJALAN));
                 }
                 
-                List<Dictionary<string, object>> cLcoa = db.GetDataDictionaryByQuery(whcoa.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cLcoa = db.GetDataDictionaryByQuery(whcoa, ref x).ToList();
 
                 /*
                  * 2.GENERATE ACCOUNT BALANCE
                 */
                 //Procedure 
                 string query4 = string.Format(@"EXECUTE PFILOProfitBalance '{0}', '{1}', '{2}'", EscapeSql(periode), EscapeSql(year), EscapeSql(company));
-                List<Dictionary<string, object>> cBalance = db.GetDataDictionaryByQuery(query4.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cBalance = db.GetDataDictionaryByQuery(query4, ref x).ToList();
 
                 //Amount Balance Last periode for GLAccount Laba Rugi
                 string query5cl = string.Format(@" DECLARE @AmountBalanceLast DECIMAL(22,0)  DECLARE @AmountBalanceLastComp DECIMAL(22,0)  SELECT @AmountBalanceLast = AmountBalance, @AmountBalanceLastComp = AmountBalanceCompCurr FROM dbo.PTRFICOMPACCBALANCE   WHERE GlAccount = '{0}' AND FiscalYear = dbo.fn_formatdatetime(( DATEADD(mm, -1, CONVERT(DATETIME, '{1}' + '{2}' + '01')) ), 'yyyy') AND FiscalPeriod = dbo.fn_formatdatetime(( DATEADD(mm, -1, CONVERT(DATETIME, '{1}' + '{2}' + '01')) ), 'mm')  SELECT CASE WHEN @AmountBalanceLast IS NULL THEN 0 ELSE @AmountBalanceLast END AS AmountBalanceLast, CASE WHEN @AmountBalanceLastComp IS NULL THEN 0 ELSE @AmountBalanceLastComp END AS AmountBalanceLastComp ", EscapeSql(COAPROFIT), EscapeSql(year), EscapeSql(periode));
-                List<Dictionary<string, object>> cBalancecl = db.GetDataDictionaryByQuery(query5cl.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cBalancecl = db.GetDataDictionaryByQuery(query5cl, ref x).ToList();
                 string AmountBalanceLast_cl = cBalancecl.FirstOrDefault()["AmountBalanceLast"].ToString();
                 string AmountBalanceLastComp_cl = cBalancecl.FirstOrDefault()["AmountBalanceLastComp"].ToString();
 
                 //Amount Balance Last periode for GLAccount Laba Berjalan
                 string query5 = string.Format(@" DECLARE @AmountBalanceLast DECIMAL(22,0)  DECLARE @AmountBalanceLastComp DECIMAL(22,0)  DECLARE @AmountCreditLast DECIMAL(22,0)  DECLARE @AmountCreditLastComp DECIMAL(22,0)  DECLARE @AmountDebitLast DECIMAL(22,0)  DECLARE @AmountDebitLastComp DECIMAL(22,0)  SELECT @AmountBalanceLast = AmountBalance, @AmountBalanceLastComp = AmountBalanceCompCurr,    @AmountDebitLast = AmountDebet, @AmountDebitLastComp = AmountDebetCompCurr,    @AmountCreditLast = AmountCredit, @AmountCreditLastComp = AmountCreditCompCurr FROM dbo.PTRFICOMPACCBALANCE   WHERE GlAccount = '{0}' AND FiscalYear = '{1}' AND FiscalPeriod = '{2}'  SELECT CASE WHEN @AmountBalanceLast IS NULL THEN 0 ELSE @AmountBalanceLast END AS AmountBalanceLast, CASE WHEN @AmountBalanceLastComp IS NULL THEN 0 ELSE @AmountBalanceLastComp END AS AmountBalanceLastComp,  CASE WHEN @AmountDebitLast IS NULL THEN 0 ELSE @AmountDebitLast END AS AmountDebitLast, CASE WHEN @AmountDebitLastComp IS NULL THEN 0 ELSE @AmountDebitLastComp END AS AmountDebitLastComp,  CASE WHEN @AmountCreditLast IS NULL THEN 0 ELSE @AmountCreditLast END AS AmountCreditLast, CASE WHEN @AmountCreditLastComp IS NULL THEN 0 ELSE @AmountCreditLastComp END AS AmountCreditLastComp ", EscapeSql(COALABABERJALAN), EscapeSql(year), EscapeSql(periode));
-                List<Dictionary<string, object>> cBalancelababerjalan = db.GetDataDictionaryByQuery(query5.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cBalancelababerjalan = db.GetDataDictionaryByQuery(query5, ref x).ToList();
                 string AmountBalanceLast = cBalancelababerjalan.FirstOrDefault()["AmountBalanceLast"].ToString();
                 string AmountBalanceLastComp = cBalancelababerjalan.FirstOrDefault()["AmountBalanceLastComp"].ToString();
                 string AmountCreditLast = cBalancelababerjalan.FirstOrDefault()["AmountCreditLast"].ToString();
@@ -333,7 +333,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 //Amount Ikhtisar Balance Last 
                 string queryikhitsar = @" EXECUTE PFILOLABADITAHANAWALTAHUN '{0}', '{1}', '{2}', '{3}' ";
                 string querydikhitsar = string.Format(queryikhitsar, EscapeSql(COAENDYEARLABADITAHAN), EscapeSql(COAPROFITLOSS), EscapeSql(year), EscapeSql(periode));
-                List<Dictionary<string, object>> cBalancelababerjalanikhtisar = db.GetDataDictionaryByQuery(querydikhitsar.ToString(), ref x).ToList();
+                List<Dictionary<string, object>> cBalancelababerjalanikhtisar = db.GetDataDictionaryByQuery(querydikhitsar, ref x).ToList();
                 string AmountLabaDitahanBalanceLast = cBalancelababerjalanikhtisar.FirstOrDefault()["AmountBalanceLast"].ToString();
                 string AmountLabaDitahanBalanceLastComp = cBalancelababerjalanikhtisar.FirstOrDefault()["AmountBalanceLastComp"].ToString();
                 string AmountLabaDitahanCreditLast = cBalancelababerjalanikhtisar.FirstOrDefault()["AmountCreditLast"].ToString();

@@ -295,17 +295,17 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                 " FROM dbo.PCMEPGENPARAM AS genparam" +
                                                 " LEFT JOIN dbo.PCMFILOCOAGL AS coa ON coa.GlAccount = genparam.Value1 " +
                                                 " WHERE Parameter IN ( 'AUTOJURNALPROFIT', 'AUTOJURNALLABABERJALAN' ) ");
-                List<Dictionary<string, object>> ldic_Jurnal = Database.GetDataDictionaryByQuery(ls_Query.ToString(), ref lr_err).ToList();
+                List<Dictionary<string, object>> ldic_Jurnal = Database.GetDataDictionaryByQuery(ls_Query, ref lr_err).ToList();
 
                 SolreraMessage lMessage = new SolreraMessage();
                 string ls_SavedDocNo = string.Empty;
 
                 #region Generate Header Information
                 string ls_QueryHeader = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEHEAD");
-                List<Dictionary<string, object>> LoopHeader = Database.GetDataDictionaryByQuery(ls_QueryHeader.ToString(), ref lr_err).ToList();
+                List<Dictionary<string, object>> LoopHeader = Database.GetDataDictionaryByQuery(ls_QueryHeader, ref lr_err).ToList();
 
                 string ls_QueryDetail = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEITEM");
-                List<Dictionary<string, object>> LoopDetail = Database.GetDataDictionaryByQuery(ls_QueryDetail.ToString(), ref lr_err).ToList();
+                List<Dictionary<string, object>> LoopDetail = Database.GetDataDictionaryByQuery(ls_QueryDetail, ref lr_err).ToList();
 
                 #region DynamicHeader
                 foreach (Dictionary<string, object> item in LoopHeader)
@@ -319,7 +319,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         else if (itemHeader == "DocDate")
                         {
-                            item[itemHeader] = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now).ToString();
+                            item[itemHeader] = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
                         }
                         else if (itemHeader == "DocStatus")
                         {

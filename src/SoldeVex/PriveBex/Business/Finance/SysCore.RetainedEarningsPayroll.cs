@@ -32,7 +32,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 var sqlGenParam = string.Format(" SELECT genparam.Value1, genparam.Value2, coa.AccountType, coa.AccountSubTyp, coa.AccountClass "
                                                 + " FROM dbo.PCMEPGENPARAM AS genparam LEFT JOIN dbo.PCMFILOCOAGL AS coa ON coa.GlAccount = genparam.Value1 "
                                                 + " WHERE Parameter IN ( 'AUTOJURNALENDYEARLABADITAHAN', 'AUTOJURNALENDYEARLABABERJALAN' ) ");
-                var dataGenParam = dba.GetDataDictionaryByQuery(sqlGenParam.ToString(), ref errMsg).ToList();
+                var dataGenParam = dba.GetDataDictionaryByQuery(sqlGenParam, ref errMsg).ToList();
 
                 //generate doc header
                 SolreraMessage messageHeaderDoc = new SolreraMessage();
@@ -42,12 +42,12 @@ namespace SoldeVex.PriveBex.Business.Finance
                 //declare head doc
                 var sqlH = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEHEAD");
                 
-                var dataH = dba.GetDataDictionaryByQuery(sqlH.ToString(), ref errMsg).ToList();
+                var dataH = dba.GetDataDictionaryByQuery(sqlH, ref errMsg).ToList();
 
                 //declare item doc
                 var sqlI = string.Format("SELECT TOP(1) * FROM dbo.PTRFINANCEITEM");
 
-                var dataI = dba.GetDataDictionaryByQuery(sqlI.ToString(), ref errMsg).ToList();
+                var dataI = dba.GetDataDictionaryByQuery(sqlI, ref errMsg).ToList();
 
                 foreach (var headerOfData in dataH)
                 {
@@ -63,7 +63,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         else if (a == "DocDate")
                         {
-                            headerOfData[a] = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now).ToString();
+                            headerOfData[a] = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
                         }
                         else if (a == "DocStatus")
                         {
@@ -465,7 +465,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         else if (a == "DocDate")
                         {
-                            headerOfData[a] = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now).ToString();
+                            headerOfData[a] = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
                         }
                         else if (a == "Curency")
                         {

@@ -293,7 +293,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             if (docstatus == "9")
                             {
                                 string year = dr["FiscalYear"].ToString();
-                                string invoiceno = this.GenerateInvoiceNo(year, doctype, Token).ToString();
+                                string invoiceno = this.GenerateInvoiceNo(year, doctype, Token);
                                 dr["InvoiceNumber"] = invoiceno;
                             }
 
@@ -301,7 +301,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             if (fakturflag == "1")
                             {
                                 string year = dr["FiscalYear"].ToString();
-                                string fakturno = this.GenerateFakturNo(year, doctype, Token).ToString();
+                                string fakturno = this.GenerateFakturNo(year, doctype, Token);
                                 if (fakturno != "N")
                                 {
                                     dr["FakturNumber"] = fakturno;
@@ -365,7 +365,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                 if (docstatus == "9")
                                 {
                                     string year = dr["FiscalYear"].ToString();
-                                    string invoiceno = this.GenerateInvoiceNo(year, doctype, Token).ToString();
+                                    string invoiceno = this.GenerateInvoiceNo(year, doctype, Token);
                                     dr["InvoiceNumber"] = invoiceno;
                                 }
                             }
@@ -382,7 +382,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                             else
                             {
                                 string year = dr["FiscalYear"].ToString();
-                                string fakturno = this.GenerateFakturNo(year, doctype, Token).ToString();
+                                string fakturno = this.GenerateFakturNo(year, doctype, Token);
                                 if (fakturno != "N")
                                 {
                                     dr["FakturNumber"] = fakturno;
