@@ -113,8 +113,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                         string ls_SubLedger = string.Empty;
                         string ls_AmountDebet = "0";
                         string ls_AmountCredit = "0";
-                        string ls_CompAmount = "0";
-                        string ls_CompAmount2 = "0";
 
                        
                         if (ldic_Detail["Debit"].ToString() != "")
