@@ -271,6 +271,11 @@ namespace SoldeVex.PriveBex.Business.Finance.Tests
             string docNo = JobTests.Save(core, header, Lines("2030", "01", ("120000", 40m), ("410000", -40m)), ref message);
             Assert.Equal("Process failed: Could not save document, because the faktur number has reached the maximum number!", message.text);
             Assert.Equal("0", Scalar("SELECT COUNT(*) FROM PTRFINANCEHEAD WHERE FiscalYear = '2030'"));
+
+            // the next failure of the same instance reports its own cause
+            core.SaveDocument("FIN", "GL", new[] { Header("GL", "2030", "01", "9") }, Lines("2030", "01", ("120000", 40m), ("410000", -40m)),
+                SoldeVex.PriveBex.Data.Element.ActionSave.Create, false, false, "unknown-token", ref docNo, ref message);
+            Assert.DoesNotContain("faktur", message.text);
         }
     }
 

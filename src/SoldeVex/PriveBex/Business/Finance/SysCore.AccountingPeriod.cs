@@ -44,8 +44,6 @@ namespace SoldeVex.PriveBex.Business.Finance
                         row.Add("FiscalYear", year);
                         row.Add("FiscalPeriod", period);
                         row.Add("Status", status);
-                        row.Add("CreateBy", ud.UserName);
-                        row.Add("CreateDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now));
                         row.Add("ChangeBy", ud.UserName);
                         row.Add("ChangeDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now));
                         rows.Add(row);

@@ -48,12 +48,18 @@ namespace SoldeVex.PriveBex.Business.Finance
                 dt_log_hd.FieldStructure = _db.GetTableStructure("PCMFILOPOSTLOG").ToList();
                 dt_log_hd.NewDataRows = _prologhd;
                 dt_log_hd.Save(Token, ref retmsg);
+                if (!string.IsNullOrWhiteSpace(retmsg))
+                {
+                    e = Core.Application.Message.GetMessage.GetMessageWithParam("000005", "EN", retmsg);
+                    return;
+                }
 
 
                 int seq = 0;
                 foreach (var item in _doc)
                 {
                     seq += 1;
+                    e = new Core.Application.Message.SolreraMessage();
                     string docNo = item["DocNo"].ToString();
                     string DocType = item["DocType"].ToString();
                     string DocTypeTo = item["DocTypeTo"].ToString();
@@ -146,7 +152,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     //Check Sukses || tidak
                     //Simpan Detail
-                    string retstatus = "S";
+                    string retstatus = checkDoc ? "S" : "E";
                     if (!string.IsNullOrWhiteSpace(e.text))
                     {
                         retstatus = "E";

@@ -7,6 +7,7 @@ using SoldeVex.PriveBex.Data.Core;
 using System.Configuration;
 using SoldeVex.PriveBex.Data.Element;
 using System.Data;
+using System.Globalization;
 
 using SoldeVex.PriveBex.Service.Data.Contract;
 using SoldeVex.PriveBex.Core.Util;
@@ -126,13 +127,13 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                         if (ldic_Detail["Debit"].ToString() != "")
                         {
-                            ls_AmountDebet = ar.ToString();
+                            ls_AmountDebet = ar.ToString(CultureInfo.InvariantCulture);
                             ls_AmountCredit = "0";
                         }
                         else
                         {
                             ls_AmountDebet = "0";
-                            ls_AmountCredit = ar.ToString();
+                            ls_AmountCredit = ar.ToString(CultureInfo.InvariantCulture);
                         }
 
 
@@ -529,7 +530,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 LoDbAccessOpen.ExecuteNonQuery(larrArgParamOpen, ref larrOutParamOpen, true, lsb_QueryOpen.ToString(), ref lr_err);
                 ResultOpen = LoDbAccessOpen.ExecuteToDictionary(larrArgParamOpen, ref larrOutParamOpen, lsb_QueryOpen.ToString(), ref lr_err);
 
-                lr_err = string.Empty;
+                if (!string.IsNullOrWhiteSpace(lr_err)) throw new Exception(lr_err);
 
                 #region Execute to Save Document
 

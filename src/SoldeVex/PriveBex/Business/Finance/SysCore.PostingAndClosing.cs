@@ -195,7 +195,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                 AmountPreEndingBalance = "0";
                                 AmountPreEndingBalanceCompCurr = "0";
                             }
-                            switch (GLItems["AccountSubTyp"].ToString())
+                            switch (GLItems == null ? "" : GLItems["AccountSubTyp"].ToString())
                             {
                                 case "IN":
                                     AmountEndingBalance = (Convert.ToDecimal(AmountPreEndingBalance) + Convert.ToDecimal(CreditTrx) - Convert.ToDecimal(DebitTrx)).ToString();

@@ -29,7 +29,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                 //generate token id
                 IEnumerable<Dictionary<string, object>> logRows = db.GetData(logTableName, where);
                 if (logRows.Count() > 0)
-                    tokenId = logRows.Count() + 1;
+                    tokenId = logRows.Max(r => Convert.ToInt32(r["ID"])) + 1;
                 
                 Id = tokenId;
 

@@ -4,6 +4,7 @@ using SoldeVex.PriveBex.Data.Core;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -185,13 +186,13 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         if (RowProd["Debit"].ToString() != "")
                         {
-                            debit = ar.ToString();
+                            debit = ar.ToString(CultureInfo.InvariantCulture);
                             credit = "0";
                         }
                         else
                         {
                             debit = "0";
-                            credit = ar.ToString();
+                            credit = ar.ToString(CultureInfo.InvariantCulture);
                         }
 
                         StringBuilder myQueryAR = new StringBuilder();
@@ -356,13 +357,13 @@ namespace SoldeVex.PriveBex.Business.Finance
                         }
                         if (RowProd["Debit"].ToString() != "")
                         {
-                            debit = map.ToString();
+                            debit = map.ToString(CultureInfo.InvariantCulture);
                             credit = "0";
                         }
                         else
                         {
                             debit = "0";
-                            credit = map.ToString();
+                            credit = map.ToString(CultureInfo.InvariantCulture);
                         }
 
                         StringBuilder myQueryAR = new StringBuilder();

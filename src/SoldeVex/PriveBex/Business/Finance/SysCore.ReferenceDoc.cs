@@ -211,11 +211,11 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                     if (itemfield == "MaterialID")
                     {
-                        res.Header[itemfield] = dt.FirstOrDefault()[itemfield].ToString();
+                        res.Header[itemfield] = dt.FirstOrDefault()?[itemfield].ToString();
                     }
                     else if (itemfield == "Quantity")
                     {
-                        res.Header[itemfield] = dt.FirstOrDefault()["StockAllocation"].ToString();
+                        res.Header[itemfield] = dt.FirstOrDefault()?["StockAllocation"].ToString();
                     }
                     else if (dtRefHeader.ContainsKey(itemref))
                     {

@@ -848,7 +848,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                     {
                         string kField = itemDef["ItemField"].ToString();
                         string kFieldRef = itemDef["ItemFieldRef"].ToString();
-                        if (kField == "Quantity")
+                        if (kField == "Quantity" && drSO["MaterialID"].ToString() != "")
                         {
                             newItem.Add(kField, qtyBalance.ToString());
                         }

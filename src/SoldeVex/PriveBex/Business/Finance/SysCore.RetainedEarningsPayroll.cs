@@ -284,7 +284,7 @@ namespace SoldeVex.PriveBex.Business.Finance
 
                 myNewResults = dbAccess.ExecuteToDictionary(paramsw, ref resultParamsw, queryOpen.ToString(), ref errMessage);
 
-                errMessage = string.Empty;
+                if (!string.IsNullOrWhiteSpace(errMessage)) throw new Exception(errMessage);
                 
                 // Save data
                 SaveDocument("FIN", "GL", dataH, ListArrayDocItem, ActionSave.Create, false, false, Token, ref DocNoHeaderSave, ref messageHeaderDoc, "WinSvc");

@@ -23,6 +23,7 @@ namespace SoldeVex.PriveBex.Business.Finance
             string aksesFrom)
         {
             (this.db as  DatabaseBase).EnableTransaction = true;
+            warningerror = "";
             try
             {
                 (this.db as DatabaseBase).Database.BeginTransaction(System.Data.IsolationLevel.ReadUncommitted);
@@ -400,7 +401,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                 }
                                                 long lastIDTrans = long.Parse(LastIDStr) + 1;
                                                 addingZeroL = lastIDTrans.ToString();
-                                                addingZeroL = addingZero.Substring(0, (addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
+                                                addingZeroL = addingZero.Substring(0, Math.Max(0, addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
                                                 LastIDStr = addingZeroL;
                                                 GenTransactionNo = JournalCode + FiscalYear.Substring(2, 2) + FiscalPeriod + LastIDStr;
                                             }
@@ -457,7 +458,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                                 }
                                                 long lastIDTrans = long.Parse(LastIDStr) + 1;
                                                 addingZeroL = lastIDTrans.ToString();
-                                                addingZeroL = addingZero.Substring(0, (addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
+                                                addingZeroL = addingZero.Substring(0, Math.Max(0, addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
                                                 LastIDStr = addingZeroL;
                                                 GenTransactionNo = JournalCode + FiscalYear.Substring(2, 2) + FiscalPeriod + LastIDStr;
                                             }
@@ -510,7 +511,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                             }
                                             long lastIDTrans = long.Parse(LastIDStr) + 1;
                                             addingZeroL = lastIDTrans.ToString();
-                                            addingZeroL = addingZero.Substring(0, (addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
+                                            addingZeroL = addingZero.Substring(0, Math.Max(0, addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
                                             LastIDStr = addingZeroL;
                                             GenTransactionNo = JournalCode + FiscalYear.Substring(2, 2) + FiscalPeriod + LastIDStr;
                                         }
@@ -553,7 +554,7 @@ namespace SoldeVex.PriveBex.Business.Finance
                                             }
                                             long lastIDTrans = long.Parse(LastIDStr) + 1;
                                             addingZeroL = lastIDTrans.ToString();
-                                            addingZeroL = addingZero.Substring(0, (addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
+                                            addingZeroL = addingZero.Substring(0, Math.Max(0, addingZero.Length - addingZeroL.Length)) + "" + addingZeroL;
                                             LastIDStr = addingZeroL;
                                             GenTransactionNo = JournalCode + FiscalYear.Substring(2, 2) + FiscalPeriod + LastIDStr;
                                         }

@@ -19,12 +19,16 @@ namespace SoldeVex.PriveBex.Business.Finance
         private string iscountingprofit = "Y";
 
         private static SysCore instance;
+        private static readonly object instanceLock = new object();
         public static SysCore Instance
         {
             get
             {
-                if (instance == null)
-                    instance = new SysCore();
+                lock (instanceLock)
+                {
+                    if (instance == null)
+                        instance = new SysCore();
+                }
                 return instance;
             }
         }
